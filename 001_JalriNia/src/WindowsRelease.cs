@@ -1,0 +1,17 @@
+using System;
+using System.Drawing;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Windows.Forms;
+
+namespace JalriNia {
+    /// <summary>
+    /// Holds the version, size, hash and receipt of one Windows release.
+    /// </summary>
+    internal sealed class WindowsRelease {
+        public Version Version;
+        public int Size;
+        public string Hash;
+        public string Receipt;
+    }
+}
