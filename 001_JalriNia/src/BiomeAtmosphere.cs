@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using Grove;
+using static JalriNia.Grove;
 
 namespace JalriNia {
   /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
-using Grove;
 
 namespace JalriNia {
   // One-line input above the fox; Return sends, Escape discards.
