@@ -181,7 +181,7 @@ namespace JalriNia {
       // Find returns the first matching ruins landmark (seed % 4 == 3) within 36 * scale of the
       // pet.
       SceneElement station = sceneryOnly ? null : landmarks.Find(item =>
-        item.style / 6 == (int)Biome.Ruins && item.seed % 4 == 3 &&
+        item.style / 6 == (int)Biome.Railway && item.seed % 4 == 3 &&
         Math.Abs(Route.Offset(item.x, pet.X)) < 36 * item.scale);
       if (station == null) {
         crossing = null;
@@ -361,7 +361,7 @@ namespace JalriNia {
         // The oasis pools sample the shaded and reflected rows, so they must come last.
         if (!reflect) return;
         foreach (SceneElement item in landmarks)
-          if (item.style / 6 == (int)Biome.Oasis && item.seed % 4 == 1)
+          if (item.style / 6 == (int)Biome.Dunes && item.seed % 4 == 1)
             ReflectOasis(data, camera, item, time);
       } finally { Frame.UnlockBits(data); }
     }

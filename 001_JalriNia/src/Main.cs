@@ -55,7 +55,7 @@ namespace JalriNia {
             // screen.
             if (bounds.Width <= 0 || bounds.Height <= 0 || !ResizePixels(bounds.Width, bounds.Height)) { Hide(); return; }
             if (Handle == IntPtr.Zero) CreateHandle(new CreateParams {
-                Parent = owner.Handle, Style = Popup,
+                Parent = owner.Handle, Style = Popup, Caption = "",
                 ExStyle = Layered | NoActivate | ToolWindow | (owner.TopMost ? Topmost : 0) | (clickThrough ? Transparent : 0)
             });
             using (var g = Graphics.FromImage(Pixels)) {
@@ -119,7 +119,7 @@ namespace JalriNia {
         /// </summary>
         public virtual void Dispose() {
             Hide();
-            if (Handle != IntPtr.Zero) DestroyHandle();
+            if (Handle != IntPtr.Zero) ReleaseHandle(); //TEMPTEST
             ReleasePixels();
             if (source != IntPtr.Zero) DeleteDC(source);
         }

@@ -147,7 +147,7 @@ namespace JalriNia {
                 delegate { sound.CycleEnvironmentVolume(); SaveVolume(); });
             footstepRow = AddMenu("脚步声", PixelHud.MenuAction.FootstepVolume,
                 delegate { sound.CycleFootstepVolume(); SaveVolume(); });
-            nearbyRow = AddMenu("仅附近发言", PixelHud.MenuAction.NearbyChat, delegate {
+            nearbyRow = AddMenu("仅附近发言", PixelHud.MenuAction.Nearby, delegate {
                 nearbyOnly = !nearbyOnly;
                 nearbyRow.Checked = nearbyOnly;
                 if(chatMode != null) chatMode.SaveNearbyOnly(nearbyOnly);
@@ -1795,10 +1795,10 @@ namespace JalriNia {
                                          "fireElemental", "fox", "redPanda" };
                     actors.Receive(new WorldPlayer { id = "other", animal = "fireElemental",
                         motion = "stand", facing = 1, busId = (bus + 1) % 12,
-                        x = rider.X }, 0);
+                        x = rider.X }, 0, 0);
                     for(int index = 0; index < keys.Length; index++) {
                         actors.Receive(new WorldPlayer { id = keys[index], animal = animals[index],
-                            motion = "sleep", facing = -1, busId = bus, x = rider.X }, 0);
+                            motion = "sleep", facing = -1, busId = bus, x = rider.X }, 0, 0);
                         if(index == 2 || index == 3) {
                             actors.PrepareFrame(0, camera, "b", rider, ridingRoute);
                             scene.Render(camera, rider, ridingRoute, true, 360, false, actors);

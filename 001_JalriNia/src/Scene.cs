@@ -207,11 +207,11 @@ internal sealed class SceneElement
     /// </summary>
     internal string Label { get { return kind == ElementKind.Signature ? Biomes.Landmarks[style / Biomes.PlacesPerBiome, seed % Biomes.Landmarks.GetLength(1)] : Name(kind); } }
     /// <summary>
-    /// Relies on the sound kinds forming one run from WaterSound to CueLand; cues are the tail of
-    /// that run from CueStep.
+    /// Relies on the sound kinds forming one run from WaterSound to LandSound; cues are the tail of
+    /// that run from StepSound.
     /// </summary>
-    internal bool IsSound { get { return kind >= ElementKind.WaterSound && kind <= ElementKind.CueLand; } }
-    internal bool IsCue { get { return IsSound && kind >= ElementKind.CueStep; } }
+    internal bool IsSound { get { return kind >= ElementKind.WaterSound && kind <= ElementKind.LandSound; } }
+    internal bool IsCue { get { return IsSound && kind >= ElementKind.StepSound; } }
     /// <summary>
     /// Span centred on x: x 1000 with width 400 covers 800 to 1200.
     /// </summary>

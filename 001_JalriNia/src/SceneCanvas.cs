@@ -243,7 +243,7 @@ internal sealed class SceneCanvas : Control
     {
         // Lane index counts from Birds, so the sound kinds must be Birds and the three values
         // after it. TrackColors is indexed the same way.
-        int lane = (int)item.kind - (int)ElementKind.Birds;
+        int lane = (int)item.kind - (int)ElementKind.WaterSound;
         float width = (float)(item.width * zoom);
         // The clip is centred on x. It sits below the 18 px lane label and is at least 1 px wide.
         return new RectangleF((float)ProjectX(item.x) - width / 2f,
@@ -259,7 +259,7 @@ internal sealed class SceneCanvas : Control
             int top = PreviewHeight + lane * SoundLaneHeight;
             if ((lane & 1) == 0) g.FillRectangle(band, 0, top, ClientSize.Width, SoundLaneHeight);
             g.DrawLine(rule, 0, top, ClientSize.Width, top);
-            TextRenderer.DrawText(g, SceneElement.Name(ElementKind.Birds + lane), Font,
+            TextRenderer.DrawText(g, SceneElement.Name(ElementKind.WaterSound + lane), Font,
                 new Rectangle(8, top, ClientSize.Width - 8, 18), EditorWindow.Dim,
                 TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
         }
@@ -277,7 +277,7 @@ internal sealed class SceneCanvas : Control
         RectangleF raw = SoundClip(item);
         RectangleF clip = RectangleF.Intersect(raw, ClientRectangle);
         if (clip.Width <= 0) return;
-        Color fill = TrackColors[(int)item.kind - (int)ElementKind.Birds];
+        Color fill = TrackColors[(int)item.kind - (int)ElementKind.WaterSound];
         Color line = selected ? EditorWindow.Amber : ControlPaint.Light(fill);
         using var body = new SolidBrush(fill);
         using var pen = new Pen(line);
@@ -339,7 +339,7 @@ internal sealed class SceneCanvas : Control
         if (Placing is ElementKind kind)
         {
             // A sound can be placed only in the lane of its own kind.
-            if (sounds && (e.Y - PreviewHeight) / SoundLaneHeight != (int)kind - (int)ElementKind.Birds) return;
+            if (sounds && (e.Y - PreviewHeight) / SoundLaneHeight != (int)kind - (int)ElementKind.WaterSound) return;
             double viewMiddle = scene!.ViewWidth / 2.0;
             // Inverts ProjectX. Foreground uses a fixed parallax of 1.29 here, other kinds 1.
             double sample = Route.Wrap(camera + viewMiddle + (e.X / zoom - viewMiddle) / (kind == ElementKind.Foreground ? 1.29 : 1));

@@ -23,7 +23,7 @@ namespace JalriNia
         /// value shifts all channels. hue warms by adding to red, adding a third to green and
         /// subtracting from blue. Each channel is clamped to 0..255.
         /// </summary>
-        public static int Tone(int rgb, int value, int hue)
+        public static int Tone(int rgb, int value, int hue = 0)
         {
             int red = Channel(((rgb >> 16) & 255) + value + hue);
             int green = Channel(((rgb >> 8) & 255) + value + hue / 3);
@@ -476,7 +476,7 @@ namespace JalriNia
             int warmth = (int)((ambient - 1) * 18);
             if (BiomeArt.RegionalForeground(g, biome, seed, clock, warmth))
                 return;
-            if (biome == Biome.Lake || biome == Biome.Forest)
+            if (biome == Biome.Lake || biome == Biome.Coast)
             {
                 int reeds = I(seed, 151, 5, 11);
                 for (int i = 0; i < reeds; i++)

@@ -23,6 +23,12 @@ namespace JalriNia {
   /// zero. The peak is about 17.45 at t ≈ 0.339.
   /// </summary>
   internal const double JumpDuration = 0.6776315789473685;
+  /// <summary>
+  /// The jump arc as animation frames: 40 frames of 1/60 s end just before JumpDuration, still
+  /// above ground, and one more frame lands.
+  /// </summary>
+  internal const int ArcFrames = 40;
+  internal const double SecondsPerFrame = 1.0 / 60;
   internal const double JumpRecovery = 0.22;
   private const double SleepAfter = 5;
   public AnimalKind Animal { get; private set; }

@@ -17,7 +17,8 @@ namespace JalriNia
   internal sealed class WindowsUpdates:IDisposable
   {
     internal static readonly Uri Endpoint=
-      new Uri("https://downloads.example/jalrinia/windows/");
+      new Uri(Environment.GetEnvironmentVariable("JALRINIA_UPDATES_URL") is string value&&
+        !string.IsNullOrWhiteSpace(value)?value:"https://downloads.example/jalrinia/windows/");
     internal const string LauncherName="Take A Walk Launcher.exe";
     internal const string LegacyLauncherName="JalriNiaLauncher.exe";
     internal const int MaxManifestSize=16*1024;

@@ -343,8 +343,8 @@ namespace JalriNia
                 tiles.Remove(old);
             }
             tile = new TerrainTile();
-            using (Pixels layer = new Pixels(tile.Images[(int)SceneDepth.Horizon]),
-                detail = new Pixels(tile.Images[(int)SceneDepth.Middle]),
+            using (Pixels layer = new Pixels(tile.Images[(int)SceneDepth.Background]),
+                detail = new Pixels(tile.Images[(int)SceneDepth.Roadside]),
                 foreground = new Pixels(tile.Images[(int)SceneDepth.Foreground]))
             {
                 int start = index * TileWidth;
@@ -470,7 +470,7 @@ namespace JalriNia
                 Biome biome = (Biome)(style / 6);
                 double probability = biome == Biome.Cave || biome == Biome.Clouds ? 0.1
                     : biome == Biome.Bamboo || biome == Biome.Dunes ? 0.22
-                    : biome == Biome.Snow || biome == Biome.Grass ? 0.34
+                    : biome == Biome.Snow || biome == Biome.Flowers ? 0.34
                     : biome == Biome.Birch ? 0.46
                     : 0.68;
                 if (Noise(feature.Seed, 53) < probability * (0.42 + SceneryField.Density(x, 737) * 0.76))
@@ -525,9 +525,9 @@ namespace JalriNia
             {
                 int style = Style(feature.X);
                 Biome biome = (Biome)(style / 6);
-                double chance = biome == Biome.Dunes || biome == Biome.Clouds || biome == Biome.Grass ? 0.78 : 0.36;
+                double chance = biome == Biome.Dunes || biome == Biome.Clouds || biome == Biome.Flowers ? 0.78 : 0.36;
                 if (Noise(feature.Seed, 133) > chance) continue;
-                ElementKind kind = biome == Biome.Clouds || biome == Biome.Cave || biome == Biome.Grass || biome == Biome.Snow ?
+                ElementKind kind = biome == Biome.Clouds || biome == Biome.Cave || biome == Biome.Flowers || biome == Biome.Snow ?
                     ElementKind.BiomeProp : ElementKind.Mesa;
                 AddDefault(items, "rock-" + feature.X, kind, feature.X,
                     67 + (int)(Noise(feature.Seed, 183) * 6), style, feature.Seed,
@@ -568,7 +568,7 @@ namespace JalriNia
                 SceneDepth depth = a.Depth;
                 int order = depth.CompareTo(b.Depth);
                 if (order == 0) order = Layer(a, depth).CompareTo(Layer(b, depth));
-                if (order == 0 && depth != SceneDepth.Horizon) order = a.FootY.CompareTo(b.FootY);
+                if (order == 0 && depth != SceneDepth.Background) order = a.FootY.CompareTo(b.FootY);
                 if (order == 0) order = Route.Offset(center, a.x).CompareTo(Route.Offset(center, b.x));
                 return order;
             });
@@ -884,9 +884,9 @@ namespace JalriNia
             // Foreground items always rank last. Off the horizon, plants go over lamps and lamps
             // over other items.
             if (item.IsForeground) return 7;
-            if (depth != SceneDepth.Horizon)
+            if (depth != SceneDepth.Background)
                 return item.kind == ElementKind.Plant ? 6 : item.kind == ElementKind.Lamp ? 5 : 4;
-            if (item.kind == ElementKind.Generated) return 0;
+            if (item.kind == ElementKind.Mountain) return 0;
             if (item.kind == ElementKind.Mesa || item.kind == ElementKind.BiomeProp) return 2;
             if (item.kind == ElementKind.Plant) return 4;
             // This relies on the ElementKind declaration order: every kind declared up to Windmill
@@ -935,7 +935,7 @@ namespace JalriNia
                     BiomeArt.Prop(g, biome, item.seed, variant);
                     return;
                 }
-                if (item.kind == ElementKind.Generated)
+                if (item.kind == ElementKind.Mountain)
                 {
                     const int radius = 69;
                     // The hill is 139 px wide. Its height follows a half-sine envelope scaled by
