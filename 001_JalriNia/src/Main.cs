@@ -16,6 +16,7 @@ namespace JalriNia {
         [System.Runtime.InteropServices.DllImport("gdi32.dll")] private static extern bool DeleteObject(IntPtr value);
         [System.Runtime.InteropServices.DllImport("gdi32.dll")] private static extern bool DeleteDC(IntPtr dc);
         [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr window, int command);
+        [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool DestroyWindow(IntPtr window);
         [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool SetWindowPos(IntPtr window, IntPtr after, int x, int y, int w, int h, uint flags);
         [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool UpdateLayeredWindow(IntPtr window, IntPtr desktop, ref Point position, ref Size size, IntPtr dc, ref Point origin, uint colorKey, ref Blend blend, uint flags);
         private const int Popup = unchecked((int)0x80000000);
@@ -119,7 +120,7 @@ namespace JalriNia {
         /// </summary>
         public virtual void Dispose() {
             Hide();
-            if (Handle != IntPtr.Zero) ReleaseHandle(); //TEMPTEST
+            if (Handle != IntPtr.Zero) DestroyWindow(Handle);
             ReleasePixels();
             if (source != IntPtr.Zero) DeleteDC(source);
         }

@@ -1,0 +1,80 @@
+using System;
+using System.IO;
+using System.Threading;
+using JalriNia;
+using Xunit;
+
+// Both tests change process-wide environment variables, so they run alone.
+[CollectionDefinition("Process environment", DisableParallelization = true)]
+public class ProcessEnvironment { }
+
+[Collection("Process environment")]
+public class EditorAndSoundTests {
+    [Fact]
+    public void EditorSaveKeepsValidTerrainAndRefusesInvalid() {
+        string previous = Environment.GetEnvironmentVariable("LOCALAPPDATA");
+        string folder = Path.Combine(Path.GetTempPath(), "jalrinia-editor-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("LOCALAPPDATA", folder);
+        try {
+            // As the editor does: start from the user's file or the defaults, edit, save.
+            TerrainConfig document = TerrainConfig.LoadUser() ?? WorldTerrain.Defaults();
+            document.elements.Add(SceneElement.Make("+tree", ElementKind.Tree, 1200, 60, 0, 7, 1.5));
+            document.SaveUser();
+            document.elements[0].x = 1500;
+            document.SaveUser();
+            SceneElement saved = TerrainConfig.LoadUser().elements.Find(item => item.id == "+tree");
+            Assert.Equal(1500, saved.x);
+            Assert.Equal(1.5, saved.scale);
+
+            document.elements[0].y = 500;
+            Assert.Throws<FormatException>(() => document.SaveUser());
+            Assert.Equal(1500, TerrainConfig.LoadUser().elements[0].x);
+
+            File.WriteAllText(Path.Combine(folder, "Take A Walk", "terrain.json"), "{\"version\":2,\"locations\":[]}");
+            Assert.Null(TerrainConfig.LoadUser());
+        } finally {
+            Environment.SetEnvironmentVariable("LOCALAPPDATA", previous);
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
+    public void PetSoundIsHeardAtFullVolumeAndSilentAfterMute() {
+        string capture = Path.GetTempFileName();
+        Environment.SetEnvironmentVariable("JALRINIA_WAVE_CAPTURE", capture);
+        try {
+            using (var sound = new Soundscape(null)) {
+                // As PetWindow does: the field at the pet's place, steps as it walks.
+                sound.Field = WorldTerrain.Listen(WorldTerrain.PlaceCenter(0), new Route(), 360);
+                sound.Volumes = SoundVolumes.Full;
+                sound.PlayMotion(MotionEvent.Step);
+                Assert.True(sound.WaitForPlayback());
+                Thread.Sleep(500);
+                Assert.True(Peak(capture, 0) > 300);
+                sound.ToggleMute();
+                // The buffers already queued and the ramp to zero play out first.
+                Thread.Sleep(300);
+                long muted = new FileInfo(capture).Length;
+                Thread.Sleep(400);
+                Assert.True(new FileInfo(capture).Length > muted + 22050);
+                Assert.Equal(0, Peak(capture, muted));
+            }
+        } finally {
+            Environment.SetEnvironmentVariable("JALRINIA_WAVE_CAPTURE", null);
+            File.Delete(capture);
+        }
+    }
+
+    /// <summary>The largest 16-bit sample in the captured PCM from byte offset start on.</summary>
+    static int Peak(string capture, long start) {
+        byte[] pcm;
+        using (var stream = new FileStream(capture, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
+            stream.Position = start;
+            pcm = new byte[stream.Length - start];
+            stream.Read(pcm, 0, pcm.Length);
+        }
+        int peak = 0;
+        for (int i = 0; i + 1 < pcm.Length; i += 2) peak = Math.Max(peak, Math.Abs((int)BitConverter.ToInt16(pcm, i)));
+        return peak;
+    }
+}
