@@ -24,7 +24,7 @@ using System.Windows.Forms;
 namespace JalriNia {
 internal sealed class WindowsUpdates:IDisposable{ internal const string LauncherName="Take A Walk Launcher.exe";
 internal const string LegacyLauncherName="JalriNiaLauncher.exe";
-internal static readonly Uri Endpoint=new Uri("https://updates.example/jalrinia/windows/");
+internal static readonly Uri Endpoint=new Uri(Environment.GetEnvironmentVariable("JALRINIA_UPDATES_URL") is string value&&!string.IsNullOrWhiteSpace(value)?value:"https://updates.example/jalrinia/windows/");
 internal const int MaxManifestSize=16384;
 private const int MaxGameSize=67108864;
 readonly Uri updates;
