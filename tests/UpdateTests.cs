@@ -64,3 +64,33 @@ public class UpdateTests : IDisposable
         Assert.False(File.Exists(temp));
     }
 }
+
+/// <summary>
+/// The settings menu's version row, as PetWindow checks the update address when the menu opens.
+/// </summary>
+public class GameUpdateCheckTests
+{
+    [Theory]
+    [InlineData("../bad-hash/", "更新至 ")]
+    [InlineData("../bad-signature/", "当前版本：")]
+    public void VersionRowOffersOnlyANewerSignedRelease(string offer, string expected)
+    {
+        Version current = global::JalriNia.Program.CurrentVersion;
+        var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+        // The bad-hash variant signs its manifest properly; only its file is wrong, which the menu never reads.
+        var endpoint = typeof(global::JalriNia.WindowsUpdates).GetField("Endpoint", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        Uri served = global::JalriNia.WindowsUpdates.Endpoint;
+        endpoint.SetValue(null, new Uri(served, offer));
+        try
+        {
+            using var window = new global::JalriNia.PetWindow();
+            window.Show();
+            typeof(global::JalriNia.PetWindow).GetMethod("OpenSettings", flags).Invoke(window, null);
+            var row = (System.Windows.Forms.ToolStripItem)typeof(global::JalriNia.PetWindow).GetField("versionRow", flags).GetValue(window);
+            for (int i = 0; i < 400 && row.Text == "正在检查更新…"; i++) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+            Version next = new Version(current.Major, current.Minor, current.Build, current.Revision + 1);
+            Assert.Equal(expected + (expected == "更新至 " ? next : current), row.Text);
+        }
+        finally { endpoint.SetValue(null, served); }
+    }
+}
