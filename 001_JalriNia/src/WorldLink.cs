@@ -45,8 +45,9 @@ namespace JalriNia
                 {
                     // One 8 s limit covers both the connect and the welcome message.
                     connect.CancelAfter(TimeSpan.FromSeconds(8));
-                    await socket.ConnectAsync(endpoint, connect.Token).ConfigureAwait(false);
-                    var first = await Read(connect.Token).ConfigureAwait(false);
+                    // Run's awaits keep the caller's context, so receive runs on the UI thread that called Run.
+                    await socket.ConnectAsync(endpoint, connect.Token);
+                    var first = await Read(connect.Token);
                     // 1005 is the WebSocket code for a close without a status.
                     if (first == null) return socket.CloseStatus.HasValue ? (int)socket.CloseStatus.Value : 1005;
                     // The first message must be a welcome that matches this protocol, account, map
@@ -68,7 +69,7 @@ namespace JalriNia
                         // Resets on each pass, so the timeout is 35 s of silence between messages
                         // rather than for the whole session.
                         arm.CancelAfter(TimeSpan.FromSeconds(35));
-                        var message = await Read(arm.Token).ConfigureAwait(false);
+                        var message = await Read(arm.Token);
                         if (message == null) break;
                         // Only a pong answering the latest ping adjusts the clock. Older or
                         // unmatched pongs are still passed to the receiver.
