@@ -4,17 +4,24 @@ using System.Threading;
 using JalriNia;
 using Xunit;
 
-// Both tests change process-wide environment variables, so they run alone.
+// Tests that change process-wide state (environment variables, the update address) run alone.
 [CollectionDefinition("Process environment", DisableParallelization = true)]
 public class ProcessEnvironment { }
+
+/// <summary>
+/// The one LOCALAPPDATA of the test process, set once and never switched, so tests that save terrain
+/// or remember sessions in parallel all see the same folder, away from the real profile.
+/// </summary>
+static class TestProfile {
+    internal static readonly string Folder = Path.Combine(Path.GetTempPath(), "jalrinia-tests-" + Guid.NewGuid().ToString("N"));
+    static TestProfile() { Environment.SetEnvironmentVariable("LOCALAPPDATA", Folder); }
+}
 
 [Collection("Process environment")]
 public class EditorAndSoundTests {
     [Fact]
     public void EditorSaveKeepsValidTerrainAndRefusesInvalid() {
-        string previous = Environment.GetEnvironmentVariable("LOCALAPPDATA");
-        string folder = Path.Combine(Path.GetTempPath(), "jalrinia-editor-" + Guid.NewGuid().ToString("N"));
-        Environment.SetEnvironmentVariable("LOCALAPPDATA", folder);
+        string terrain = Path.Combine(TestProfile.Folder, "Take A Walk", "terrain.json");
         try {
             // As the editor does: start from the user's file or the defaults, edit, save.
             TerrainConfig document = TerrainConfig.LoadUser() ?? WorldTerrain.Defaults();
@@ -30,11 +37,10 @@ public class EditorAndSoundTests {
             Assert.Throws<FormatException>(() => document.SaveUser());
             Assert.Equal(1500, TerrainConfig.LoadUser().elements[0].x);
 
-            File.WriteAllText(Path.Combine(folder, "Take A Walk", "terrain.json"), "{\"version\":2,\"locations\":[]}");
+            File.WriteAllText(terrain, "{\"version\":2,\"locations\":[]}");
             Assert.Null(TerrainConfig.LoadUser());
         } finally {
-            Environment.SetEnvironmentVariable("LOCALAPPDATA", previous);
-            Directory.Delete(folder, true);
+            File.Delete(terrain);
         }
     }
 

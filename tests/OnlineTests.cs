@@ -147,7 +147,7 @@ public class OnlineTests {
 
         static Traveller() {
             // Remembered sessions go under LOCALAPPDATA, kept out of the real profile.
-            Environment.SetEnvironmentVariable("LOCALAPPDATA", Path.Combine(Path.GetTempPath(), "jalrinia-online-tests"));
+            Directory.CreateDirectory(TestProfile.Folder);
         }
 
         public static Traveller SignUp(string nickname = "旅客") {

@@ -68,6 +68,7 @@ public class UpdateTests : IDisposable
 /// <summary>
 /// The settings menu's version row, as PetWindow checks the update address when the menu opens.
 /// </summary>
+[Collection("Process environment")]
 public class GameUpdateCheckTests
 {
     [Theory]
