@@ -39,7 +39,7 @@ static class World {
       await gate.WaitAsync();
       try {
         if (!players.TryGetValue(account.Id, out me)) players[account.Id] = me = new Player { Id = account.Id, Nickname = account.Nickname };
-        if (me.Connection != null) await Close(me.Connection.Socket, 4409, "signed in elsewhere");
+        if (me.Connection != null) await Close(me.Connection.Socket, (WebSocketCloseStatus)4409, "signed in elsewhere");
         me.Connection = connection;
         long now = Now();
         await Send(connection, new { type = "world.welcome", protocol = 1, selfId = me.Id, serverTimeMs = now,
@@ -180,7 +180,6 @@ static class World {
     try { await connection.Socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(message), WebSocketMessageType.Text, true, limit.Token); }
     catch (Exception error) when (error is WebSocketException or OperationCanceledException or ObjectDisposedException) { connection.Socket.Abort(); }
   }
-  static async Task Close(WebSocket socket, int code, string reason) => await Close(socket, (WebSocketCloseStatus)code, reason);
   static async Task Close(WebSocket socket, WebSocketCloseStatus code, string reason) {
     using var limit = new CancellationTokenSource(5000);
     try { await socket.CloseOutputAsync(code, reason, limit.Token); }
