@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using System.Web.Script.Serialization;
 using JalriNia;
 using Xunit;
 
@@ -39,6 +42,19 @@ public class EditorAndSoundTests {
 
             File.WriteAllText(terrain, "{\"version\":2,\"locations\":[]}");
             Assert.Null(TerrainConfig.LoadUser());
+            File.WriteAllText(terrain, "{\"version\":2,\"elements\":[{\"seed\":3000000000}]}");
+            Assert.Null(TerrainConfig.LoadUser());
+
+            // A version 1 file: a water range that replaced the stock sound at old x 30000 moves
+            // with it to 99120, like its own x.
+            TerrainConfig previous = WorldTerrain.Defaults();
+            previous.version = 1;
+            previous.locations = previous.locations.Take(24).ToArray();
+            SceneElement range = SceneElement.Make("range", ElementKind.WaterSound, 30100, 82, 6, 3, 1, 400, 1);
+            range.replaces = new[] { "water-30000" };
+            previous.elements = new List<SceneElement> { range };
+            File.WriteAllText(terrain, new JavaScriptSerializer().Serialize(previous));
+            Assert.Equal(new[] { "water-99120" }, TerrainConfig.LoadUser().elements.Find(item => item.id == "+legacy-0").replaces);
         } finally {
             File.Delete(terrain);
         }

@@ -486,7 +486,7 @@ namespace JalriNia
                     double tip = x + I(seed, 331 + i, -16, 20) +
                         Math.Sin(clock * 1.4 + i * .93) * 3;
                     Curve(g, Tone(0x273E36, I(seed, 401 + i, 0, 18) + warmth, 0), x,
-                        0, x + tip * .2, -length * .47, tip, -length,
+                        0, x + (tip - x) * .2, -length * .47, tip, -length,
                         I(seed, 429 + i, 1, 2));
                     g.Box(Tone(0x575242, warmth, 0), (int)tip, -length, 2,
                         I(seed, 497 + i, 4, 7));

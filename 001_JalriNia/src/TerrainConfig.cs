@@ -54,6 +54,7 @@ internal sealed class TerrainConfig
         try { config = serializer.Deserialize<TerrainConfig>(data); }
         catch (ArgumentException error) { throw new FormatException("无法读取地形 JSON。", error); }
         catch (InvalidOperationException error) { throw new FormatException("无法读取地形 JSON。", error); }
+        catch (OverflowException error) { throw new FormatException("无法读取地形 JSON。", error); }
         if (config == null || config.locations == null ||
             ((config.version != 2 || config.locations.Length != LocationCount) &&
              (config.version != 1 || config.locations.Length != 24))) throw new FormatException("地形配置缺少地点或版本不兼容。");
@@ -92,7 +93,7 @@ internal sealed class TerrainConfig
                 !(item.y >= 0) || !(item.y <= 94) || item.seed < 0 || !(item.scale >= 0.25) || !(item.scale <= 4) ||
                 item.style < 0 || item.style >= config.locations.Length ||
                 !(item.width >= 16) || !(item.width <= (item.IsSound ? 23040 : 4800)) || !(item.volume >= 0) || !(item.volume <= 2) ||
-                !ValidSoundReplacements(item))
+                !ValidSoundReplacements(item, previous))
                 throw new FormatException("场景组件的坐标、尺寸或音量无效。");
         }
         // Version 2 is returned as read; version 1 data is laid over fresh defaults.
@@ -119,6 +120,13 @@ internal sealed class TerrainConfig
             }
             else item.id = "+legacy-" + i;
             item.x = Biomes.FromPreviousX(item.x, 23040);
+            // Replaced stock ids move like the markers above, so "water-30000" becomes "water-99120".
+            if (item.replaces != null)
+                for (int r = 0; r < item.replaces.Length; r++)
+                {
+                    string[] parts = item.replaces[r].Split('-');
+                    item.replaces[r] = parts[0] + "-" + (int)Biomes.FromPreviousX(int.Parse(parts[1], CultureInfo.InvariantCulture), 23040);
+                }
             // style is region*6+place; only the region moves, so 8 becomes 26.
             item.style = Biomes.FromPreviousRegion(item.style / Biomes.PlacesPerBiome) * Biomes.PlacesPerBiome + item.style % Biomes.PlacesPerBiome;
             next.elements.Add(item);
@@ -128,9 +136,10 @@ internal sealed class TerrainConfig
 
     /// <summary>
     /// replaces is optional. When present it holds 1 to 128 ids, only on water, woods or wind
-    /// sounds. Each id is the matching prefix plus an unsigned decimal x inside the world.
+    /// sounds. Each id is the matching prefix plus an unsigned decimal x inside the world of the
+    /// file's version.
     /// </summary>
-    private static bool ValidSoundReplacements(SceneElement item)
+    private static bool ValidSoundReplacements(SceneElement item, bool previous)
     {
         if (item.replaces == null) return true;
         if (item.replaces.Length == 0 || item.replaces.Length > 128) return false;
@@ -143,7 +152,7 @@ internal sealed class TerrainConfig
             int x;
             if (id == null || !id.StartsWith(prefix, StringComparison.Ordinal) ||
                 !int.TryParse(id.Substring(prefix.Length), NumberStyles.None, CultureInfo.InvariantCulture, out x) ||
-                x < 0 || x >= 23040 * Biomes.Count) return false;
+                x < 0 || x >= (previous ? 23040 * 4 : 23040 * Biomes.Count)) return false;
         }
         return true;
     }
