@@ -15,8 +15,9 @@ dotnet stubs/Server/bin/Debug/net10.0/StubServer.dll --urls http://127.0.0.1:$po
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
 for i in $(seq 50); do curl -sf http://127.0.0.1:$port/ >/dev/null && break; sleep 0.2; done
+# One test at a time: libgdiplus under Mono crashed in fontconfig when two tests drew text at once.
 xvfb-run -a mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe \
-  tests/bin/Debug/net48/JalriNia.Tests.dll -noappdomain
+  tests/bin/Debug/net48/JalriNia.Tests.dll -noappdomain -parallel none
 xvfb-run -a mono $game/JalriNia.exe --verify preview.png
 xvfb-run -a mono $game/JalriNia.exe --editor --verify editor-preview.png
 echo "All tests and self-checks passed."
