@@ -6,12 +6,12 @@ cd "$(dirname "$0")"
 export MONO_IOMAP=all
 dotnet build stubs/Server/StubServer.csproj -nologo -v q
 dotnet build tests/JalriNia.Tests.csproj -nologo -v q
-game=001_JalriNia/bin/Debug/net48
+game=JalriNia/bin/Debug/net48
 port=${STUB_PORT:-5080}
 export JALRINIA_SERVICE_URL=http://127.0.0.1:$port/
 export JALRINIA_UPDATES_URL=http://127.0.0.1:$port/jalrinia/windows/
 dotnet stubs/Server/bin/Debug/net10.0/StubServer.dll --urls http://127.0.0.1:$port \
-  --game $game/JalriNia.exe --setup 002_JalriNia/bin/Debug/net48/JalriNiaSetup.exe > stub-server.log 2>&1 &
+  --game $game/JalriNia.exe --setup JalriNiaSetup/bin/Debug/net48/JalriNiaSetup.exe > stub-server.log 2>&1 &
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
 for i in $(seq 50); do curl -sf http://127.0.0.1:$port/ >/dev/null && break; sleep 0.2; done
