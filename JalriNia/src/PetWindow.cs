@@ -338,7 +338,7 @@ namespace JalriNia {
                 Process.Start(new ProcessStartInfo(new Uri(WindowsUpdates.Endpoint,
                     "Take%20A%20Walk%20Setup.exe").AbsoluteUri) { UseShellExecute = true });
             } catch(Exception ex) {
-                if(!(ex is System.ComponentModel.Win32Exception) && !(ex is IOException) &&
+                if(!(ex is Win32Exception) && !(ex is IOException) &&
                     !(ex is UnauthorizedAccessException)) throw;
                 MessageBox.Show(this, "无法打开更新入口，请稍后重试。", "Take A Walk");
             }
@@ -637,7 +637,7 @@ namespace JalriNia {
             // A rider's bubble stays on a fixed row. On foot it follows the species' head anchor
             // and rises with the jump height.
             double speechY = route.Riding ? 24.0
-                : 66 + AnimalArt.SpeechTop(pet.Animal) - pet.Height;
+                : Grove.ActorGround + AnimalArt.SpeechTop(pet.Animal) - pet.Height;
             if(online == null) speech.Draw(e.Graphics, ClientRectangle, speechGroundX, speechY, null);
             else online.Actors.DrawSpeech(e.Graphics, ClientRectangle, camera, route, speech,
                 speechGroundX, speechY);
@@ -902,9 +902,9 @@ namespace JalriNia {
             // The station spans 79 units left and 92 right of its centre, and a meter port landing
             // inside is moved just outside. 1450 m = 11600 is right of centre and lands at 11613.
             // The centre itself is 80 from the left exit and 93 from the right, so it goes left.
-            int stopLeft = Route.Station(0);
-            int startRight = stopLeft + 92 + 1;
-            int startLeft = stopLeft - 79 - 1;
+            int stationCenter = Route.Station(0);
+            int startRight = stationCenter + 92 + 1;
+            int startLeft = stationCenter - 79 - 1;
             Require(SendChat("1-1450") && pet.X == startRight,
                 "a meter port moves past the station sign on the right");
             Require(SendChat("1-1440") && pet.X == startLeft,
@@ -913,7 +913,7 @@ namespace JalriNia {
             route.Advance(route.NextArrival(0) + .025, pet, 0, true);
             Require(route.AtStop(0) != null && !route.Riding && pet.X == startLeft,
                 "the landing is outside automatic boarding");
-            Require(SendChat("/port 1") && pet.X == stopLeft,
+            Require(SendChat("/port 1") && pet.X == stationCenter,
                 "station-only port goes directly to the platform");
             route.Advance(.025, pet, 0, true);
             Require(route.Riding, "returning to the platform restores automatic boarding");
@@ -1059,7 +1059,7 @@ namespace JalriNia {
                 "opening settings preserves the active walk");
 
             AnimalKind oldAnimal = pet.Animal;
-            ((ToolStripItem)menu.Items[0]).PerformClick();
+            menu.Items[0].PerformClick();
             UpdateFrame(.025);
             Require(pet.Animal == AnimalArt.Next(oldAnimal) && pet.X > walkingX &&
                 automaticDirection == 1 && pet.Walking,
@@ -1112,11 +1112,11 @@ namespace JalriNia {
             speech.Clear();
             int frameCamera = (int)Math.Round(camera);
             scene.Render(frameCamera, pet, route, true, 360, false);
-            int before = scene.Frame.GetPixel(70, 69).ToArgb();
-            int bank = scene.Frame.GetPixel(70, 87).ToArgb();
+            int bankPixel = scene.Frame.GetPixel(70, 69).ToArgb();
+            int waterPixel = scene.Frame.GetPixel(70, 87).ToArgb();
             scene.Render(frameCamera, pet, route, false, 360, false);
-            Require(before == scene.Frame.GetPixel(70, 69).ToArgb(), "reflection stays below bank");
-            Require(bank != scene.Frame.GetPixel(70, 87).ToArgb(), "reflection changes water");
+            Require(bankPixel == scene.Frame.GetPixel(70, 69).ToArgb(), "reflection stays below bank");
+            Require(waterPixel != scene.Frame.GetPixel(70, 87).ToArgb(), "reflection changes water");
             Pet sleeping = new Pet();
             sleeping.Advance(4.99, 0, false);
             Require(sleeping.Motion == AnimalMotion.Stand, "idle pet stands before five seconds");
@@ -1176,7 +1176,7 @@ namespace JalriNia {
             VerifyHudVisibility();
             // 57 units right of the centre lies within the 92-unit right span.
             Require(Route.AtStation(Route.Station(0) + 57), "platform sign is inside the station");
-            VerifyBusRendering(); int slot = 1;
+            VerifyBusRendering(); int slot = (int)Recording.Surf;
             Require(scene.Listen(Route.Station(0), route, 360).Left[slot] >
                 scene.Listen(Route.Station(3), route, 360).Left[slot] + .15,
                 "recorded surf follows the coast");
@@ -1199,7 +1199,7 @@ namespace JalriNia {
             Pet distancePet = new Pet(); distancePet.SetOnTrail(Route.Station(0));
             double stopDistance, nextDistance;
             Route.StationDistances(distancePet.X, out stopDistance, out nextDistance);
-            Require(stopDistance == 23040 && nextDistance == 23040,
+            Require(stopDistance == Route.RegionWidth && nextDistance == Route.RegionWidth,
                 "station center points to adjacent stops");
             Route.StationDistances(-8, out stopDistance, out nextDistance);
             Require(stopDistance == Route.Station(0) - 8 && nextDistance == Route.Station(0) + 8,
@@ -1208,7 +1208,7 @@ namespace JalriNia {
             Require(stopDistance == Route.Station(0) + 24 && nextDistance == Route.Station(0) - 24,
                 "station distances wrap at the right edge");
             // Expected HUD regions in the 280 × 94 frame, used with Stamp.
-            var frameBounds = new Rectangle(0, 0, 280, 94);
+            var frameBounds = new Rectangle(0, 0, Grove.Width, Grove.Height);
             var leftReadout = new Rectangle(0, frameBounds.Bottom - 19, 48, 19);
             var rightReadout = new Rectangle(frameBounds.Right - 48, frameBounds.Bottom - 19, 48, 19);
             var onlineReadout = new Rectangle(frameBounds.Width / 2 - 51, frameBounds.Bottom - 22, 102, 22);
@@ -1430,7 +1430,7 @@ namespace JalriNia {
                 for(int slot = 0; slot < 4; slot++) {
                     int x = Biomes.LandmarkX(region, slot);
                     SceneElement item = WorldTerrain.Signatures(x - 1, x + 1).Find(
-                        candidate => candidate.style / 6 == region && candidate.seed == slot);
+                        candidate => candidate.style / Biomes.PlacesPerBiome == region && candidate.seed == slot);
                     Require(item != null && assigned.Add(item.id) &&
                         item.Label == Biomes.Landmarks[region, slot],
                         "each catalog landmark is placed and independently editable");
@@ -1440,10 +1440,10 @@ namespace JalriNia {
                         "catalog landmark renders inside a complete scene");
                 }
             // The sky pixel over Station(8) must be the same at times 60 and 360.
-            int peak = Route.Station(8);
-            scene.Render(peak, new Pet(), new Route(), true, 60, true);
+            int caveStation = Route.Station(8);
+            scene.Render(caveStation, new Pet(), new Route(), true, 60, true);
             Color night = scene.Frame.GetPixel(140, 0);
-            scene.Render(peak, new Pet(), new Route(), true, 360, true);
+            scene.Render(caveStation, new Pet(), new Route(), true, 360, true);
             Require(night == scene.Frame.GetPixel(140, 0), "cave ceiling excludes daylight");
         }
         /// <summary>
@@ -1483,7 +1483,7 @@ namespace JalriNia {
                                         bool frontChanged = frontWithPet.GetPixel(x, y) !=
                                             scene.Frame.GetPixel(area.X + x, area.Y + y);
                                         if(y < 24 && backChanged && !frontChanged) masked++;
-                                        if(area.Y + y >= 70) {
+                                        if(area.Y + y >= Grove.Waterline) {
                                             if(backChanged) backReflection++;
                                             if(frontChanged) frontReflection++;
                                         }
@@ -1527,14 +1527,14 @@ namespace JalriNia {
                 Require(pet.Motion == AnimalMotion.Stand, animal + " wakes when speaking");
                 Require(pet.StartJump(), animal + " can start a jump");
                 // 43 ticks cover a whole jump, during which exactly one landing must be reported.
-                int landings = 0; bool rendered = false, peak = false;
+                int landings = 0; bool rendered = false, landingFrame = false;
                 for(int i = 0; i < 43; i++) {
                     if(pet.Advance(.025, 0, false) == MotionEvent.Land) landings++;
                     rendered |= pet.Height > 10;
-                    peak |= pet.Motion == AnimalMotion.Jump && pet.Height == 0 &&
+                    landingFrame |= pet.Motion == AnimalMotion.Jump && pet.Height == 0 &&
                         AnimalArt.FrameIndex(pet) >= AnimalArt.FrameCount(animal, AnimalMotion.Jump) - 3;
                 }
-                Require(rendered && peak && landings == 1 && pet.Motion == AnimalMotion.Stand,
+                Require(rendered && landingFrame && landings == 1 && pet.Motion == AnimalMotion.Stand,
                     animal + " renders its jump arc and landing, with one landing sound");
             }
             WorldPlayer pose = new WorldPlayer { id = "fixture", x = 11402, facing = 1,
@@ -1591,8 +1591,8 @@ namespace JalriNia {
                     for(int offset = 0; offset < 2; offset++) {
                         // Places the base on the road line at row 65 (depth 0) or one row below it
                         // (depth 2), using the scaled foot rows.
-                        item.y = 65 - item.FootRows * item.scale + 1 + offset;
-                        Require(item.FootY == 65 + offset && (int)item.Depth == (offset == 0 ? 0 : 2),
+                        item.y = Grove.RoadLine - item.FootRows * item.scale + 1 + offset;
+                        Require(item.FootY == Grove.RoadLine + offset && (int)item.Depth == (offset == 0 ? 0 : 2),
                             "the road line is classified by the scale-adjusted end of the trunk or pole");
                         config.elements.Clear();
                         config.elements.Add(item);
@@ -1764,7 +1764,7 @@ namespace JalriNia {
             Acoustics riding = scene.Listen(ridingRoute.PassengerBus.X, ridingRoute, 360);
             Acoustics outside = scene.Listen(ridingRoute.PassengerBus.X, remoteRoute, 360);
             Require(riding.InsideBus && !outside.InsideBus, "the cabin filter is active only for riders");
-            int busSlot = 14;
+            int busSlot = (int)Recording.BusMoving;
             for(int slot = 0; slot < busSlot; slot++)
                 Require(riding.Left[slot] == outside.Left[slot] && riding.Right[slot] == outside.Right[slot],
                     "the moving rider keeps the outdoor sound mix at the bus location");
@@ -1780,7 +1780,7 @@ namespace JalriNia {
         private void VerifyPassengerWindows(int camera, Pet rider, Route ridingRoute) {
             Rectangle[] windows = { new Rectangle( 99, 29, 15, 15), new Rectangle(116, 29, 14, 15),
                                     new Rectangle(132, 29, 14, 15), new Rectangle(155, 29, 11, 15) };
-            Rectangle[] first = PassengerBands(new[] { -41, -22, -7, 8, 23, 43 }, 29, 15);
+            Rectangle[] six = PassengerBands(new[] { -41, -22, -7, 8, 23, 43 }, 29, 15);
             Rectangle[] eight = PassengerBands(new[] { -41, -30, -20, -10, 0, 10, 20, 30, 43 }, 29, 15);
             using(OnlineActors actors = new OnlineActors()) {
                 scene.Render(camera, rider, ridingRoute, true, 360, false, actors);
@@ -1802,7 +1802,7 @@ namespace JalriNia {
                         if(index == 2 || index == 3) {
                             actors.PrepareFrame(0, camera, "b", rider, ridingRoute);
                             scene.Render(camera, rider, ridingRoute, true, 360, false, actors);
-                            CheckPassengerPixels(baseline, index == 2 ? windows : first,
+                            CheckPassengerPixels(baseline, index == 2 ? windows : six,
                                 index == 2 ? 4 : 5);
                         }
                     }
@@ -1846,9 +1846,9 @@ namespace JalriNia {
             for(int y = 0; y < 70; y++)
                 for(int x = 0; x < 280; x++)
                     if(baseline.GetPixel(x, y) != scene.Frame.GetPixel(x, y)) {
-                        int bus = Array.FindIndex(windows, pane => pane.Contains(x, y));
-                        Require(bus >= 0, "passenger art is contained inside the windows above the sill");
-                        ++changed[bus];
+                        int windowIndex = Array.FindIndex(windows, pane => pane.Contains(x, y));
+                        Require(windowIndex >= 0, "passenger art is contained inside the windows above the sill");
+                        ++changed[windowIndex];
                     }
             for(int i = 0; i < windows.Length; i++) Require(changed[i] > 0 == i < visible,
                 "each occupied seat shows one standing passenger head");
@@ -1884,7 +1884,7 @@ namespace JalriNia {
         /// 48 landmarks = 12 biomes × 4.
         /// </summary>
         internal void VerifyScenery() {
-            List<SceneElement> catalog = WorldTerrain.Signatures(0, 276480);
+            List<SceneElement> catalog = WorldTerrain.Signatures(0, Route.WorldWidth);
             Require(catalog.Count == 48, "each biome has four arrangement landmarks");
             SceneryField.Kind[] families = { default(SceneryField.Kind), SceneryField.Kind.Understory,
                 SceneryField.Kind.Structure, SceneryField.Kind.Lamp, SceneryField.Kind.Water };
@@ -1899,7 +1899,7 @@ namespace JalriNia {
             }
 
             foreach(Biome biome in Enum.GetValues(typeof(Biome))) {
-                int start = (int)biome * 23040;
+                int start = (int)biome * Route.RegionWidth;
                 int camera = start + 800;
                 HashSet<int> variants = new HashSet<int>();
                 Pet pet = new Pet(); pet.SetOnTrail(camera + 140);
@@ -1930,9 +1930,9 @@ namespace JalriNia {
         /// of 0.
         /// </summary>
         private static void VerifyForestDepths() {
-            int[] nearDepths = new int[276480], farDepths = new int[276480];
-            foreach(SceneElement item in WorldTerrain.Visuals(0, 276480, true)) {
-                Biome biome = (Biome)(item.style / 6);
+            int[] nearDepths = new int[Route.WorldWidth], farDepths = new int[Route.WorldWidth];
+            foreach(SceneElement item in WorldTerrain.Visuals(0, Route.WorldWidth, true)) {
+                Biome biome = (Biome)(item.style / Biomes.PlacesPerBiome);
                 bool tree = item.kind == ElementKind.Tree || item.kind == ElementKind.Birch ||
                     item.kind == ElementKind.Pine || WorldTerrain.IsWoodland(biome) &&
                     (item.IsForeground || item.kind == ElementKind.Signature ||
@@ -1952,7 +1952,7 @@ namespace JalriNia {
                 }
             }
             int near = 0, far = 0, dense = 0;
-            for(int x = 0; x < 276480; x++) {
+            for(int x = 0; x < Route.WorldWidth; x++) {
                 near += nearDepths[x];
                 far += farDepths[x];
                 if(near + far >= 3) {
@@ -2198,19 +2198,19 @@ namespace JalriNia {
                         }
                 Require(maximumX - minimumX + 1 >= 92 && minimumY == 24 && maximumY == 68 &&
                     maximumY < 70, "the parked bus casts a compact shadow within the dry road");
-                int roofY = 67, rearX = 34, frontX = 87;
-                Require(roofY > 65 && image.GetPixel(rearX - 2, roofY).A == 255 &&
-                    image.GetPixel(rearX + 2, roofY).A == 255 &&
-                    image.GetPixel(frontX - 2, roofY).A == 255 &&
-                    image.GetPixel(frontX + 2, roofY).A == 255 &&
-                    image.GetPixel(rearX, roofY + 1).A > image.GetPixel(60, roofY + 1).A &&
-                    image.GetPixel(frontX, roofY + 1).A > image.GetPixel(60, roofY + 1).A,
+                int contactY = 67, rearX = 34, frontX = 87;
+                Require(contactY > 65 && image.GetPixel(rearX - 2, contactY).A == 255 &&
+                    image.GetPixel(rearX + 2, contactY).A == 255 &&
+                    image.GetPixel(frontX - 2, contactY).A == 255 &&
+                    image.GetPixel(frontX + 2, contactY).A == 255 &&
+                    image.GetPixel(rearX, contactY + 1).A > image.GetPixel(60, contactY + 1).A &&
+                    image.GetPixel(frontX, contactY + 1).A > image.GetPixel(60, contactY + 1).A,
                     "both tires have a flat contact patch and a darker shadow underneath");
                 int glass = image.GetPixel(30, 34).A;
                 Require(glass > 0 && glass < 255,
                     "window exposes scenery through translucent glass");
-                Require(image.GetPixel(rearX + 5, roofY).A < 255 && image.GetPixel(rearX, roofY).A == 255 &&
-                    image.GetPixel(rearX + 5, roofY - 4).A == 255,
+                Require(image.GetPixel(rearX + 5, contactY).A < 255 && image.GetPixel(rearX, contactY).A == 255 &&
+                    image.GetPixel(rearX + 5, contactY - 4).A == 255,
                     "round tire narrows toward the ground");
                 Require(image.GetPixel(25, 25) != image.GetPixel(25, 26),
                     "one-pixel bus trim uses the scene grid");
@@ -2226,8 +2226,8 @@ namespace JalriNia {
                     WheelPixels(image, moving);
                     raised |= image.GetPixel(60, 23).A > 0;
                     lowered |= image.GetPixel(60, 23).A == 0;
-                    Require(image.GetPixel(60, 22).A == 0 && image.GetPixel(rearX, roofY).A == 255 &&
-                        image.GetPixel(frontX, roofY).A == 255,
+                    Require(image.GetPixel(60, 22).A == 0 && image.GetPixel(rearX, contactY).A == 255 &&
+                        image.GetPixel(frontX, contactY).A == 255,
                         "the chassis moves at most one pixel while both axles stay on the road");
                 }
                 Require(raised && lowered, "moving buses pick up intermittent suspension bumps");
@@ -2340,7 +2340,7 @@ namespace JalriNia {
                     graphics.Clear(Color.FromArgb(25, 33, 39));
                     for(int row = 0; row < order.Length; row++) {
                         Biome biome = order[row];
-                        int start = (int)biome * 23040;
+                        int start = (int)biome * Route.RegionWidth;
                         for(int column = 0; column < 5; column++) {
                             Route previewRoute = new Route();
                             Pet previewPet = new Pet();
@@ -2354,7 +2354,7 @@ namespace JalriNia {
                             if(biome == default(Biome) && column == 2) time = 531;
                             scene.Render(x - 140, previewPet, previewRoute, true, time, false);
                             int left = 10 + column * 290, top = 10 + row * 128;
-                            Grove.DrawScaled(graphics, scene.Frame, new Rectangle(left, top, 280, 94));
+                            Grove.DrawScaled(graphics, scene.Frame, new Rectangle(left, top, Grove.Width, Grove.Height));
                             string label = column == 0 ? Biomes.Names[(int)biome] : Biomes.Landmarks[(int)biome, column - 1];
                             graphics.DrawString(label, font, Brushes.Wheat, left + 1, top + 94 + 5);
                         }
