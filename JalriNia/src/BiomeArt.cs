@@ -37,8 +37,8 @@ namespace JalriNia {
       // RegionalProp returns true for the eight biomes it draws, so only the rest reach the
       // switch, where Birch takes the default stone.
       if(RegionalProp(g,biome,seed))return;
-      // a runs from 20 at size 0 to 45 at size 1, truncated.
-      int a=20+(int)(size*25);
+      // height runs from 20 at size 0 to 45 at size 1, truncated.
+      int height=20+(int)(size*25);
       switch(biome){
         case Biome.Lake:
           // Draws seven reeds from -12 to 12. C# remainders keep the dividend's sign, so 4+i%3
@@ -46,8 +46,8 @@ namespace JalriNia {
           for(int i=-12;i<14;i+=4)Plant(g,i,4+i%3,biome,7+Math.Abs(i)%7);
           g.Box(0x80674E,-12,0,5,10);g.Box(0xB29470,-12,0,5,1);
           break;
-        case Biome.Maple:Canopy(g,0,0,a,0xB95746,0xE39453);break;
-        case Biome.Dunes:Cactus(g,0,0,a/2);g.Box(Light,7,1,9,2);break;
+        case Biome.Maple:Canopy(g,0,0,height,0xB95746,0xE39453);break;
+        case Biome.Dunes:Cactus(g,0,0,height/2);g.Box(Light,7,1,9,2);break;
         default:g.Shape(Stone,-17,0,-10,-9,1,-12,12,-10,20,0);g.Box(0xB1B4A1,-9,-8,16,2);break;
       }
     }
@@ -62,8 +62,8 @@ namespace JalriNia {
       // Bamboo slot 2.
       int variant=item.seed%4;
       if(biome==Biome.Birch&&variant==1)return 2;
-      if(biome==Biome.Birch&&variant==3)return 7;
-      if(biome==Biome.Maple&&variant==2)return 7;
+      if(biome==Biome.Birch&&variant==3)return CanopyTrunkWidth;
+      if(biome==Biome.Maple&&variant==2)return CanopyTrunkWidth;
       if(biome==Biome.Bamboo&&variant==2)return 10;
       // Height 52 matches the WeepingCherry drawn by Sakura slot 3. The rows agree only when that
       // slot is drawn with LandmarkSeed(item) as its seed.
@@ -206,7 +206,7 @@ namespace JalriNia {
     }
     private static void Canopy(Grove.Pixels g,int x,int y,int h,int dark,int light){
       // The trunk is a 7 px wide line from the base, which is the 7 rows reported for canopies.
-      int mid=h/2;Line(g,Wood,x-3,y,x+2,y-h+11,7);Line(g,Wood,x,y-mid,x-20,y-h+13,3);Line(g,Wood,x,y-mid,x+22,y-h+15,3);
+      int mid=h/2;Line(g,Wood,x-3,y,x+2,y-h+11,CanopyTrunkWidth);Line(g,Wood,x,y-mid,x-20,y-h+13,3);Line(g,Wood,x,y-mid,x+22,y-h+15,3);
       g.Shape(dark,x-mid-5,y-h+15,x-mid,y-h+5,x-10,y-h,x+13,y-h+2,x+mid+5,y-h+9,x+mid,y-h+19,x+9,y-h+24,x-mid+6,y-h+22);
       // Light patches sit every 5 px, and |i*11|%10 scatters their rows 0 to 9 below the crown
       // top.
@@ -304,13 +304,13 @@ namespace JalriNia {
     }
     internal static int RegionalFootRows(Biome biome,int seed,bool silhouette){
       switch(biome){
-        case Biome.Railway:return UtilityPole(seed)?5:0;
+        case Biome.Railway:return UtilityPole(seed)?PoleBase+PoleWidth:0;
         // Snow reports SnowPineFootRows only for silhouettes.
         case Biome.Snow:return silhouette?SnowPineFootRows:0;
-        case Biome.Maple:return 7;
+        case Biome.Maple:return CanopyTrunkWidth;
         // Salt 109 and the 23 to 43 range must match the height RegionalProp passes to
         // WeepingCherry, or the rows describe a different tree. Silhouettes report a fixed 8.
-        case Biome.Sakura:return silhouette?8:CherryFootRows(seed,Pick(seed,109,23,43));
+        case Biome.Sakura:return silhouette?CherrySilhouetteWidth:CherryFootRows(seed,Pick(seed,109,23,43));
         case Biome.Bamboo:
           int reach=0;
           // Replays BambooBrake's stem count (salt 293) and stem widths (salt 379+slot) to report
@@ -403,7 +403,7 @@ namespace JalriNia {
         Line(g,0xE6EEED,-reach+4,-height-4,reach/2,-height-9,1);
         Frame(g,tilt-4,-height+4,10,height-4,0x5D6065,0x52616B);
         // Caps the bank at 17 px per side even when the structure is wider.
-        Snowbank(g,seed,System.Math.Min(17,reach),6);break;
+        Snowbank(g,seed,Math.Min(17,reach),6);break;
       case Biome.Clouds:MarbleRuin(g,seed);
         for(int x=-reach;x<reach;x+=Pick(seed,1783+x,14,22)){int y=-height+Pick(seed,1787+x,-4,2);
           g.Shape(0x929FAE,x-3,1,x+tilt-3,y,x+tilt+3,y+2,x+4,1);
@@ -468,12 +468,11 @@ namespace JalriNia {
         // Climate weight below .17 hides the detail; above that, the weight scales its opacity.
         double weight=WorldTerrain.Climate(camera+x,biome);if(weight<.17)continue;int seed=item.Seed;
         if(biome==Biome.Clouds){
-          // width2 keeps clear of the width parameter.
-          int y=Pick(seed,13,30,58),width2=Pick(seed,15,18,39);
-          g.Shape(Translucent(0x879BB8,weight*.83),x-width2,y,x-width2/2,y-5,x+width2/2,y-6,x+width2,y-2,x+width2/3,y+8,x+4,y+18,x-width2/2,y+10);
-          g.Box(Translucent(0xD1D0C7,weight),x-width2/2,y-6,width2,3);
-          for(int slot=0,count=Pick(seed,17,3,5);slot<count;slot++)g.Box(Translucent(0x8397AD,weight),x-width2/2+slot*6,y-14,2,9);
-          g.Shape(Translucent(0x9BA9BE,weight),x-width2/2-4,y-14,x-3,y-23,x+width2/2+3,y-14);
+          int y=Pick(seed,13,30,58),halfWidth=Pick(seed,15,18,39);
+          g.Shape(Translucent(0x879BB8,weight*.83),x-halfWidth,y,x-halfWidth/2,y-5,x+halfWidth/2,y-6,x+halfWidth,y-2,x+halfWidth/3,y+8,x+4,y+18,x-halfWidth/2,y+10);
+          g.Box(Translucent(0xD1D0C7,weight),x-halfWidth/2,y-6,halfWidth,3);
+          for(int slot=0,count=Pick(seed,17,3,5);slot<count;slot++)g.Box(Translucent(0x8397AD,weight),x-halfWidth/2+slot*6,y-14,2,9);
+          g.Shape(Translucent(0x9BA9BE,weight),x-halfWidth/2-4,y-14,x-3,y-23,x+halfWidth/2+3,y-14);
         } else if(biome==Biome.Railway){
           // Pylons take their tint from SceneryInk.Mix by weight rather than from alpha, so their
           // lines stay opaque.
@@ -506,7 +505,7 @@ namespace JalriNia {
         Frame(g,-11,-15,21,13,0x52645A,0x86948B);g.Box(0xB9B09C,-10,-15,16,2);
         g.Box(0x60655A,-3,-9,7,3);g.Box(0xD5A478,-2,-10,2,2);return;
       }
-      Line(g,0x584E48,0,1,top,-high,4);Line(g,0x947E64,1,-1,top+1,-high+1,1);
+      Line(g,0x584E48,0,PoleBase,top,-high,PoleWidth);Line(g,0x947E64,1,-1,top+1,-high+1,1);
       Line(g,0x705E53,top-9,-high+7,top+11,-high+4,2);
       for(int slot=0,count=Pick(seed,123,2,4);slot<count;slot++){
         int x=top-7+slot*5+Pick(seed,131+slot,-1,1);
@@ -609,7 +608,7 @@ namespace JalriNia {
     }
     internal static void SnowPine(Grove.Pixels g,int seed,int shade){
       int lean=Pick(seed,797,-8,8),height=Pick(seed,809,28,53);
-      Line(g,SceneryInk.Tone(0x665F5B,shade,0),0,1,lean,-height,5);
+      Line(g,SceneryInk.Tone(0x665F5B,shade,0),0,SnowPineBase,lean,-height,SnowPineWidth);
       for(int slot=0,count=Pick(seed,813,4,6);slot<count;slot++){
         // Tiers start 9 rows below the top and spread downward. x follows the lean so the tiers
         // stay on the slanted trunk, and each lower slot widens by 2.
@@ -711,7 +710,7 @@ namespace JalriNia {
       case Biome.Railway:RailwayHardware(g,seed);return true;
       case Biome.Sakura:
         int tilt=Pick(seed,823,-8,8);
-        SceneryInk.Curve(g,SceneryInk.Tone(0x514552,shade,0),tilt,0,tilt+4,-29,tilt-9,-58,8);
+        SceneryInk.Curve(g,SceneryInk.Tone(0x514552,shade,0),tilt,0,tilt+4,-29,tilt-9,-58,CherrySilhouetteWidth);
         SceneryInk.Curve(g,SceneryInk.Tone(0x6C4D62,shade,0),tilt,-38,tilt+12,-44,tilt+30,-53,4);
         SceneryInk.Crown(g,seed,tilt+25,-53,15,SceneryInk.Tone(0xAD748F,shade,0));
         // XOR with 0x189 gives the second crown a seed different from the first.
@@ -747,10 +746,10 @@ namespace JalriNia {
         g.Shape(0x7C9694,-62,5,-45,-1,-1,-4,47,-3,68,4,37,8,-36,7);
         Line(g,0xAA9F89,-55,-1,49,-6,3);
         // Reeds peak at the centre: x=5 reaches 30 and x=0 reaches 15.
-        for(int x=0;x<10;x++){int sway=-46+x*8+Pick(seed,949+x,-2,2),high=30-Math.Abs(5-x)*3,tone=SceneryInk.Tone(0xDFD6B9,Pick(seed,967+x,-12,9),0);
-          SceneryInk.Curve(g,0xA89480,sway,0,sway-14,-high,sway+6,-high,3);
-          SceneryInk.Curve(g,tone,sway-1,-2,sway-13,-high-2,sway+6,-high-1,2);
-          g.Box(0xE7DBBF,sway+5,-high-1,3,1);}
+        for(int x=0;x<10;x++){int root=-46+x*8+Pick(seed,949+x,-2,2),high=30-Math.Abs(5-x)*3,tone=SceneryInk.Tone(0xDFD6B9,Pick(seed,967+x,-12,9),0);
+          SceneryInk.Curve(g,0xA89480,root,0,root-14,-high,root+6,-high,3);
+          SceneryInk.Curve(g,tone,root-1,-2,root-13,-high-2,root+6,-high-1,2);
+          g.Box(0xE7DBBF,root+5,-high-1,3,1);}
         g.Shape(0xD7CCAD,30,-13,41,-20,64,-14,76,-9,71,-6,50,-4,33,-6);
         g.Shape(0xB6AA91,33,-8,45,-10,72,-8,64,-1,49,2,36,-3);
         g.Box(0x5A6663,47,-14,5,3);Line(g,0x9F947F,47,-7,70,-6,1);
@@ -811,7 +810,7 @@ namespace JalriNia {
         g.Shape(0x77877E,-23,1,-16,-3,17,-3,23,1,14,4,-15,4);
         Frame(g,-14,-39,29,39,0x455E5D,0x7A9A8E);g.Box(0xB6C5B1,-13,-39,26,2);g.Box(0x627C74,11,-35,4,33);
         Frame(g,-10,-34,17,24,0x4E6764,0xC7D5B8);
-        for(int col=0;col<3;col++){int y=-30+col*6;for(int row=0;row<4;row++){int x=-8+row*3,t=Pick(seed,1087+col*7+row,0,2);g.Box(t==0?0xC69078:t==1?0x67999C:0xC6AE76,x,y,2,4);g.Box(0xE2D6B3,x,y,1,1);}g.Box(0x78988D,-9,y+4,14,1);}
+        for(int row=0;row<3;row++){int y=-30+row*6;for(int col=0;col<4;col++){int x=-8+col*3,t=Pick(seed,1087+row*7+col,0,2);g.Box(t==0?0xC69078:t==1?0x67999C:0xC6AE76,x,y,2,4);g.Box(0xE2D6B3,x,y,1,1);}g.Box(0x78988D,-9,y+4,14,1);}
         Frame(g,-9,-8,15,5,0x527067,0x344F50);g.Box(0xDBC794,9,-25,2,6);
         break;
       case 1:
@@ -882,13 +881,13 @@ namespace JalriNia {
       switch(slot){
       case 0:
         // SakuraMotion slot 0 reuses salt 1259+i to place shadows under these posts.
-        for(int i=0;i<13;i++){int x=-69+i*11+Pick(seed,1259+i,-2,2),h=27+Math.Abs(i-6)+Pick(seed,1277+i,-4,8),boughW=Pick(seed,1289+i,7,11),lean=Pick(seed,1301+i,-2,3);
+        for(int i=0;i<13;i++){int x=-69+i*11+Pick(seed,1259+i,-2,2),h=27+Math.Abs(i-6)+Pick(seed,1277+i,-4,8),halfSpan=Pick(seed,1289+i,7,11),lean=Pick(seed,1301+i,-2,3);
           int bark=SceneryInk.Tone(0xB65B56,Pick(seed,1319+i,-22,21),Pick(seed,1327+i,-9,9));
-          Line(g,bark,x-boughW+2,0,x-boughW+lean,-h,3);Line(g,bark,x+boughW,0,x+boughW+lean,-h,3);
-          g.Box(0x645559,x-boughW+1,-3,4,3);g.Box(0x645559,x+boughW,-3,4,3);
-          g.Box(bark,x-boughW-3,-h+5,2*boughW+8,2);
-          g.Shape(0x5B4C5B,x-boughW-6,-h-4,x-boughW,-h-2,x+boughW,-h-2,x+boughW+6,-h-5,x+boughW+4,-h,x-boughW-4,-h);
-          g.Box(bark,x-boughW-3,-h,2*boughW+8,2);}
+          Line(g,bark,x-halfSpan+2,0,x-halfSpan+lean,-h,3);Line(g,bark,x+halfSpan,0,x+halfSpan+lean,-h,3);
+          g.Box(0x645559,x-halfSpan+1,-3,4,3);g.Box(0x645559,x+halfSpan,-3,4,3);
+          g.Box(bark,x-halfSpan-3,-h+5,2*halfSpan+8,2);
+          g.Shape(0x5B4C5B,x-halfSpan-6,-h-4,x-halfSpan,-h-2,x+halfSpan,-h-2,x+halfSpan+6,-h-5,x+halfSpan+4,-h,x-halfSpan-4,-h);
+          g.Box(bark,x-halfSpan-3,-h,2*halfSpan+8,2);}
         break;
       case 1:
         Porch(g,-30,-32,60,32,0x77605B);Roof(g,-38,-34,76,14,0x6B7D77);
@@ -1111,8 +1110,8 @@ namespace JalriNia {
       int hx=20-(int)(8*t),hy=-23+(int)(17*t);
       Line(g,0x658059,-14,-26,hx,hy,5);Line(g,0xACC792,-14,-28,hx,hy-2,2);
       Disk(g,0,-25,2,0x8C745B);g.Box(0x546754,hx-1,hy-1,3,3);
-      // kanaze cycles over 17 rows from -26.
-      int kanaze=-26+(int)(time*19%17);g.Box(0x94C8BF,-11,kanaze,1,2);
+      // trickleY cycles over 17 rows from -26.
+      int trickleY=-26+(int)(time*19%17);g.Box(0x94C8BF,-11,trickleY,1,2);
       if(t>.12){
         // Math.Min keeps the falling water at or above row 0.
         int water=Math.Min(0,hy+(int)(time*28%12));
@@ -1148,16 +1147,16 @@ namespace JalriNia {
         }
         return;
       }
-      // players is 1 minus the Fade over 39 to 83 px of player distance. While it is above 0, 18
+      // nearness is 1 minus the Fade over 39 to 83 px of player distance. While it is above 0, 18
       // extra petals (indexes 14 to 31) join, faded by it; the first 14 always show.
-      double players=1-BiomeAtmosphere.Fade(39,83,Math.Abs(player));
-      for(int i=0;i<(players>0?32:14);i++){
+      double nearness=1-BiomeAtmosphere.Fade(39,83,Math.Abs(player));
+      for(int i=0;i<(nearness>0?32:14);i++){
         // Each petal cycles at its own speed of .25 to .53 per time unit, from its own start
         // phase.
         double t=(time*(.25+SceneryField.Unit(seed,1559+i)*.28)+SceneryField.Unit(seed,1571+i))%1;
         int start=Pick(seed,1583+i,-40,38)+(int)(t*19+Math.Sin(time*1.4+i)*5);
         int y=-48+(int)(t*49);
-        double fade=BiomeAtmosphere.CycleOpacity(t)*(i<14?1:players);
+        double fade=BiomeAtmosphere.CycleOpacity(t)*(i<14?1:nearness);
         g.Box(Translucent(i%3==0?0xF5C8D8:0xE5AEC6,fade),start,y,i%5==0?3:2,1);
         if(i%4==0)g.Box(Translucent(0xC383AA,fade),start+1,y+1,1,1);
       }
@@ -1198,20 +1197,19 @@ namespace JalriNia {
         }
         return;
       }
-      int by=Pick(seed,1597,-48,-23);int cx=-4+(int)(Math.Sin(time*1.3)*2);
-      SceneryInk.Curve(g,0x839D85,by,-5,by-2,4,by+3+Math.Sin(time*1.23)*4,10+cx,2);
+      int stemX=Pick(seed,1597,-48,-23);int tipDrop=-4+(int)(Math.Sin(time*1.3)*2);
+      SceneryInk.Curve(g,0x839D85,stemX,-5,stemX-2,4,stemX+3+Math.Sin(time*1.23)*4,10+tipDrop,2);
     }
     private static void FlowerMotion(Grove.Pixels g,int slot,int seed,double time,Daylight sky,double player){
       if(slot==0){
         double wheel=time*.47;
         for(int i=0;i<4;i++){
           double a=wheel+i*Math.PI/2;
-          // s holds the cosine and c the sine. Four 28 px blades sit a quarter turn apart around
-          // the hub at (0,-37).
-          double s=Math.Cos(a),c=Math.Sin(a);int x=(int)(s*28),y=(int)(c*28);
+          // Four 28 px blades sit a quarter turn apart around the hub at (0,-37).
+          double cos=Math.Cos(a),sin=Math.Sin(a);int x=(int)(cos*28),y=(int)(sin*28);
           Line(g,0x725E54,0,-37,x,-37+y,2);
-          g.Shape(0xC9BD9E,(int)(s*7),-37+(int)(c*7),x,-37+y,x-(int)(c*6),-37+y+(int)(s*6),(int)(s*8-c*4),-37+(int)(c*8+s*4));
-          for(int t=12;t<28;t+=4)Line(g,0x958471,(int)(s*t),-37+(int)(c*t),(int)(s*t-c*5),-37+(int)(c*t+s*5),1);
+          g.Shape(0xC9BD9E,(int)(cos*7),-37+(int)(sin*7),x,-37+y,x-(int)(sin*6),-37+y+(int)(cos*6),(int)(cos*8-sin*4),-37+(int)(sin*8+cos*4));
+          for(int t=12;t<28;t+=4)Line(g,0x958471,(int)(cos*t),-37+(int)(sin*t),(int)(cos*t-sin*5),-37+(int)(sin*t+cos*5),1);
         }
         Disk(g,0,-37,3,0x715C52);g.Box(0xC5A786,-1,-39,2,2);
         if(sky.Ambient<.65){g.Box(0xE1AD7C,-4,-27,8,6);g.Box(0x937360,-1,-27,1,6);Glow(g,0,-25,0xFFC379,15);}
@@ -1219,10 +1217,10 @@ namespace JalriNia {
       }
       if(slot==2){
         // The figure faces -1 while player is between -36 and 15.
-        int flipper=Math.Abs(player)<36&&player<15?-1:1;
+        int facing=Math.Abs(player)<36&&player<15?-1:1;
         int bob=-26+(int)(Math.Sin(time*.8)*1.2);
-        g.Sprite(15,bob,flipper,0x44505B,-6,0,-2,-4,3,-5,6,-3,9,-2,5,0,-3,2);
-        g.Box(0x849097,15+flipper*4,bob-4,1,1);g.Box(0x5A5751,15,bob+1,1,2);
+        g.Sprite(15,bob,facing,0x44505B,-6,0,-2,-4,3,-5,6,-3,9,-2,5,0,-3,2);
+        g.Box(0x849097,15+facing*4,bob-4,1,1);g.Box(0x5A5751,15,bob+1,1,2);
         return;
       }
       if(slot==3){

@@ -35,7 +35,7 @@ namespace JalriNia
             {
                 // The default path colour is the region palette's column 3, which ColorAt uses for
                 // layer 3 through PathRgb.
-                int meadow = Palette[i / 6, 3];
+                int meadow = Palette[i / Biomes.PlacesPerBiome, 3];
                 locations[i] = new TerrainLocation
                 {
                     name = Biomes.Place(i),
@@ -89,14 +89,14 @@ namespace JalriNia
         public static string Place(double x)
         {
             int section = (int)Route.Wrap(x) / Section;
-            return Route.Names[section / 6] + " · " + active.locations[section].name;
+            return Route.Names[section / Biomes.PlacesPerBiome] + " · " + active.locations[section].name;
         }
         /// <summary>
         /// SectionCount is added before the modulo because C# % keeps the dividend's sign. With
         /// this, section -1 wraps to the last section instead of staying negative.
         /// </summary>
         static int WrapSection(int section) { return (section + Biomes.SectionCount) % Biomes.SectionCount; }
-        public static string PlaceName(int section) { return Route.Names[section / 6] + " · " + active.locations[section].name; }
+        public static string PlaceName(int section) { return Route.Names[section / Biomes.PlacesPerBiome] + " · " + active.locations[section].name; }
         public static int PlaceCenter(int section) { return section * Section + Section / 2 + 110; }
         public static int SectionAt(double x) { return (int)Route.Wrap(x) / Section; }
         struct Blend { public int A, B; public double T; }
@@ -135,13 +135,13 @@ namespace JalriNia
             Blend blend = At(x);
             // This returns the weight of kind at x. If both blended sections lie in the same
             // region, the weights sum to 1.
-            return (blend.A / 6 == (int)kind ? 1 - blend.T : 0) + (blend.B / 6 == (int)kind ? blend.T : 0);
+            return (blend.A / Biomes.PlacesPerBiome == (int)kind ? 1 - blend.T : 0) + (blend.B / Biomes.PlacesPerBiome == (int)kind ? blend.T : 0);
         }
         internal static double RegionalBlend(double x, out Biome left, out Biome right)
         {
             Blend blend = At(x);
-            left = (Biome)(blend.A / 6);
-            right = (Biome)(blend.B / 6);
+            left = (Biome)(blend.A / Biomes.PlacesPerBiome);
+            right = (Biome)(blend.B / Biomes.PlacesPerBiome);
             // This is 0 inside one region even within a blend zone, since both sides share the
             // region.
             return left == right ? 0 : blend.T;
@@ -180,10 +180,10 @@ namespace JalriNia
                 if (loudness[i] > 0) sound.AddTrack((ElementKind)((int)ElementKind.WaterSound + i), blend.A, blend.B, blend.T, loudness[i], pan[i]);
             // This is 1 minus ambient light, so the night recording grows as Ambient falls.
             // Without an explicit sky time, the UTC time of day in seconds is used.
-            double daylight = 1 - new Daylight(skyTime ?? DateTime.UtcNow.TimeOfDay.TotalSeconds).Ambient;
+            double darkness = 1 - new Daylight(skyTime ?? DateTime.UtcNow.TimeOfDay.TotalSeconds).Ambient;
             double lakeside = Climate(position, Biome.Lake) + Climate(position, Biome.Birch) + Climate(position, Biome.Maple)
                 + Climate(position, Biome.Bamboo) + Climate(position, Biome.Flowers) + Climate(position, Biome.Sakura);
-            if (lakeside > 0 && daylight > 0) sound.Add(Recording.Night, 0.46 * lakeside * daylight);
+            if (lakeside > 0 && darkness > 0) sound.Add(Recording.Night, 0.46 * lakeside * darkness);
             foreach (int chime in chimes)
             {
                 double distance = Route.Offset(position, chime);
@@ -279,7 +279,7 @@ namespace JalriNia
             foreach (var feature in SceneryField.Between(SceneryField.Kind.Acoustic, left, right))
             {
                 int x = feature.X, style = Style(x);
-                Biome biome = (Biome)(style / 6);
+                Biome biome = (Biome)(style / Biomes.PlacesPerBiome);
                 double water = Water(x);
                 if (water > 0.08)
                     AddDefault(items, "water-" + x, ElementKind.WaterSound, x, 82,
@@ -296,7 +296,7 @@ namespace JalriNia
             items.RemoveAll(delegate(SceneElement item) { return coveredStockSounds.Contains(item.id); });
             return items;
         }
-        static double Exposure(int section) { return Biomes.Exposure((Biome)(section / 6)); }
+        static double Exposure(int section) { return Biomes.Exposure((Biome)(section / Biomes.PlacesPerBiome)); }
         static double Mix(double a, double b, double t) { return a + (b - a) * t; }
         static double Noise(int x, int seed)
         {
@@ -364,13 +364,13 @@ namespace JalriNia
         static int ColorAt(Blend blend, int layer)
         {
             // Layer 3 is the configured path colour. Other layers come from the regional palette.
-            int second = layer == 3 ? active.locations[blend.A].PathRgb : Palette[blend.A / 6, layer];
-            int first = layer == 3 ? active.locations[blend.B].PathRgb : Palette[blend.B / 6, layer];
+            int colorA = layer == 3 ? active.locations[blend.A].PathRgb : Palette[blend.A / Biomes.PlacesPerBiome, layer];
+            int colorB = layer == 3 ? active.locations[blend.B].PathRgb : Palette[blend.B / Biomes.PlacesPerBiome, layer];
             // Per-channel linear mix. The inputs are assumed to be plain 24-bit RGB with no alpha
             // bits.
-            int r = (int)Mix(second >> 16, first >> 16, blend.T);
-            int g = (int)Mix((second >> 8) & 255, (first >> 8) & 255, blend.T);
-            int b = (int)Mix(second & 255, first & 255, blend.T);
+            int r = (int)Mix(colorA >> 16, colorB >> 16, blend.T);
+            int g = (int)Mix((colorA >> 8) & 255, (colorB >> 8) & 255, blend.T);
+            int b = (int)Mix(colorA & 255, colorB & 255, blend.T);
             return (r << 16) | (g << 8) | b;
         }
         static int Shade(int rgb, int delta)
@@ -405,13 +405,13 @@ namespace JalriNia
                     g.Box(Shade(ColorAt(blend, 3), -31), screenX, 65, 1, 4);
                 // Stripes are drawn only for region 3 and fade with its blend weight through
                 // alpha.
-                double dunes = (blend.A / 6 == 3 ? 1 - blend.T : 0) + (blend.B / 6 == 3 ? blend.T : 0);
-                if (dunes > 0)
+                double railway = (blend.A / Biomes.PlacesPerBiome == (int)Biome.Railway ? 1 - blend.T : 0) + (blend.B / Biomes.PlacesPerBiome == (int)Biome.Railway ? blend.T : 0);
+                if (railway > 0)
                 {
-                    int dune = (int)(255 * dunes);
-                    if (SceneryField.Perlin(x, 8, 437) > 0.22) g.Box(Color.FromArgb(dune, Color.FromArgb(121, 102, 86)), screenX, 60, 1, 4);
-                    g.Box(Color.FromArgb(dune, Color.FromArgb(103, 95, 87)), screenX, 61, 1, 1);
-                    g.Box(Color.FromArgb(dune, Color.FromArgb(159, 142, 119)), screenX, 63, 1, 1);
+                    int alpha = (int)(255 * railway);
+                    if (SceneryField.Perlin(x, 8, 437) > 0.22) g.Box(Color.FromArgb(alpha, Color.FromArgb(121, 102, 86)), screenX, 60, 1, 4);
+                    g.Box(Color.FromArgb(alpha, Color.FromArgb(103, 95, 87)), screenX, 61, 1, 1);
+                    g.Box(Color.FromArgb(alpha, Color.FromArgb(159, 142, 119)), screenX, 63, 1, 1);
                 }
                 g.Box(ColorAt(blend, 4), screenX, 69, 1, 7);
                 int fill = ColorAt(blend, 5);
@@ -467,7 +467,7 @@ namespace JalriNia
             {
                 int x = feature.X;
                 int style = Style(x);
-                Biome biome = (Biome)(style / 6);
+                Biome biome = (Biome)(style / Biomes.PlacesPerBiome);
                 double probability = biome == Biome.Cave || biome == Biome.Clouds ? 0.1
                     : biome == Biome.Bamboo || biome == Biome.Dunes ? 0.22
                     : biome == Biome.Snow || biome == Biome.Flowers ? 0.34
@@ -479,7 +479,7 @@ namespace JalriNia
             }
             foreach (var landmark in Signatures(left - 140, right + 140))
             {
-                Biome biome = (Biome)(landmark.style / 6);
+                Biome biome = (Biome)(landmark.style / Biomes.PlacesPerBiome);
                 // For stock signatures, seed is the variant, so variant 0 never gets a lamp. Cave,
                 // cloud and bamboo landmarks get none either.
                 if (landmark.seed % 4 == 0 || biome == Biome.Cave || biome == Biome.Clouds || biome == Biome.Bamboo) continue;
@@ -498,7 +498,7 @@ namespace JalriNia
             foreach (var candidate in SceneryField.Between(SceneryField.Kind.Tree, entityLeft, entityRight))
             {
                 int x = candidate.X, style = Style(x), seed = candidate.Seed;
-                Biome biome = (Biome)(style / 6);
+                Biome biome = (Biome)(style / Biomes.PlacesPerBiome);
                 double density = SceneryField.Density(x, 421);
                 // A reed bank replaces a tree at the same candidate.
                 if (IsReedBank(biome, density, seed))
@@ -524,7 +524,7 @@ namespace JalriNia
             foreach (var feature in SceneryField.Between(SceneryField.Kind.Rock, entityLeft, entityRight))
             {
                 int style = Style(feature.X);
-                Biome biome = (Biome)(style / 6);
+                Biome biome = (Biome)(style / Biomes.PlacesPerBiome);
                 double chance = biome == Biome.Dunes || biome == Biome.Clouds || biome == Biome.Flowers ? 0.78 : 0.36;
                 if (Noise(feature.Seed, 133) > chance) continue;
                 ElementKind kind = biome == Biome.Clouds || biome == Biome.Cave || biome == Biome.Flowers || biome == Biome.Snow ?
@@ -626,7 +626,7 @@ namespace JalriNia
             foreach (var candidate in SceneryField.Between(SceneryField.Kind.Tree, 0, WorldLength))
             {
                 int x = candidate.X, style = Style(x), seed = candidate.Seed;
-                Biome biome = (Biome)(style / 6);
+                Biome biome = (Biome)(style / Biomes.PlacesPerBiome);
                 if (Biomes.Trees(biome) == 0) continue;
                 double density = SceneryField.Density(x, 421);
                 // These conditions mirror the tree and Sakura/Bamboo detail branches in Visuals
@@ -651,7 +651,7 @@ namespace JalriNia
             if (forestNearSide == null) PlanForestDepths();
             foreach (var item in silhouettes)
             {
-                Biome biome = (Biome)(item.style / 6);
+                Biome biome = (Biome)(item.style / Biomes.PlacesPerBiome);
                 // Only stock woodland screens get a companion, and only if their id is unedited,
                 // foliage is on, and no planned far-side tree already stands close.
                 if (!IsWoodland(biome) || item.Depth != SceneDepth.Foreground
@@ -685,7 +685,7 @@ namespace JalriNia
             foreach (var feature in SceneryField.Between(SceneryField.Kind.Understory, left - 55, right + 55))
             {
                 int x = feature.X, seed = feature.Seed, style = Style(x);
-                Biome biome = (Biome)(style / 6);
+                Biome biome = (Biome)(style / Biomes.PlacesPerBiome);
                 double density = SceneryField.Density(x, 519);
                 double chance = (.24 + density * .9) * active.locations[style].foliage;
                 if (Noise(seed, 229) > chance) continue;
@@ -708,8 +708,8 @@ namespace JalriNia
                 int x = feature.X, style = Style(x), seed = feature.Seed;
                 // Stations never get structures. Denser ground makes one more likely.
                 if (Route.AtStation(x) || Noise(seed, 168) > .13 + SceneryField.Density(x, 179) * .54) continue;
-                Biome biome = (Biome)(style / 6);
-                int sound = (int)(Noise(seed, 227) * 3);
+                Biome biome = (Biome)(style / Biomes.PlacesPerBiome);
+                int variant = (int)(Noise(seed, 227) * 3);
                 Feature landmark = (Feature)active.locations[style].landmark;
                 // A configured landmark overrides the biome's default choice.
                 if (landmark == Feature.None)
@@ -720,8 +720,8 @@ namespace JalriNia
                         continue;
                     }
                     landmark = biome == Biome.Dunes ? Feature.Arch
-                        : biome == Biome.Lake ? (sound == 1 ? Feature.Cottage : Feature.Dock)
-                        : (sound == 1 ? Feature.Fence : Feature.Cottage);
+                        : biome == Biome.Lake ? (variant == 1 ? Feature.Cottage : Feature.Dock)
+                        : (variant == 1 ? Feature.Fence : Feature.Cottage);
                 }
                 AddLandmark(items, "waypoint-" + x, x, style, landmark, seed);
             }
@@ -734,7 +734,7 @@ namespace JalriNia
             foreach (var feature in SceneryField.Between(SceneryField.Kind.Foreground, left - 195, right + 195))
             {
                 int x = feature.X, seed = feature.Seed, style = Style(x);
-                Biome biome = (Biome)(style / 6);
+                Biome biome = (Biome)(style / Biomes.PlacesPerBiome);
                 double chance = biome == Biome.Dunes ? .36 : .51;
                 if (Noise(seed, 793) > chance || Route.AtStation(x)
                     || signatures.Exists(delegate(SceneElement item) { return Math.Abs(Route.Offset(item.x, x)) < 42 + 18 * item.scale; })) continue;
@@ -866,15 +866,15 @@ namespace JalriNia
         {
             var items = new List<SceneElement>();
             double center = (left + right) / 2, halfWidth = (right - left) / 2;
-            for (int section = 0; section < 12; section++)
+            for (int region = 0; region < Biomes.Count; region++)
                 for (int variant = 0; variant < 4; variant++)
                 {
                     // The loop covers 12 regions × 4 variants. style is the region's first section
                     // and seed is the variant.
-                    int x = Biomes.LandmarkX(section, variant);
+                    int x = Biomes.LandmarkX(region, variant);
                     if (Math.Abs(Route.Offset(center, x)) <= halfWidth)
-                        AddDefault(items, "signature-" + section + "-" + variant,
-                            ElementKind.Signature, x, 65, section * 6, variant);
+                        AddDefault(items, "signature-" + region + "-" + variant,
+                            ElementKind.Signature, x, 65, region * Biomes.PlacesPerBiome, variant);
                 }
             AddCustom(items, left, right, delegate(SceneElement item) { return item.kind == ElementKind.Signature; });
             return items;
@@ -916,7 +916,7 @@ namespace JalriNia
                 g.Canvas.ScaleTransform((float)item.scale, (float)item.scale);
                 int section = item.style;
                 double variant = Noise(item.seed, 13);
-                Biome biome = (Biome)(section / 6);
+                Biome biome = (Biome)(section / Biomes.PlacesPerBiome);
                 if (item.kind == ElementKind.Signature)
                 {
                     BiomeArt.Landmark(g, biome, item.seed % 4, BiomeArt.LandmarkSeed(item));
@@ -946,7 +946,7 @@ namespace JalriNia
                         double height = Math.Sin((offset + radius) * Math.PI / (radius * 2))
                             * (25 + SceneryField.Terrain(item.seed + offset * 1.8, 95, 871) * 41) * scale;
                         int top = Math.Max(0, (int)height);
-                        int color = SceneryInk.Tone(Palette[section / 6, 0],
+                        int color = SceneryInk.Tone(Palette[section / Biomes.PlacesPerBiome, 0],
                             (int)(SceneryField.Perlin(offset + item.seed, 55, 321) * 17), -4);
                         g.Box(color, offset, -top, 1, top);
                     }
@@ -980,9 +980,9 @@ namespace JalriNia
         static void Landmark(Pixels g, int x, int section, Feature form, int variant)
         {
             if (form == Feature.None) return;
-            int biome = section / 6;
-            int dark = biome == 3 ? 0x896761 : 0x66594e;
-            int paint = biome == 3 ? 0xba927a : biome == 1 ? 0x829187 : 0xa5997d;
+            int biome = section / Biomes.PlacesPerBiome;
+            int dark = biome == (int)Biome.Railway ? 0x896761 : 0x66594e;
+            int paint = biome == (int)Biome.Railway ? 0xba927a : biome == (int)Biome.Lake ? 0x829187 : 0xa5997d;
             if (form == Feature.Fence)
                 for (int offset = -28; offset < 28; offset += 7)
                 {
@@ -1028,7 +1028,7 @@ namespace JalriNia
                 int width = form == Feature.Barn ? 22 : 17, ridge = 45 + variant;
                 g.Box(dark, x - width - 1, ridge, width * 2 + 2, 64 - ridge);
                 g.Box(paint, x - width, ridge + 2, width * 2, 64 - ridge - 2);
-                g.Shape(biome == 2 ? 0x9e6859 : 0x576660, new int[] { x - width - 5, ridge + 2, x - width + 1, ridge - 6,
+                g.Shape(biome == (int)Biome.Flowers ? 0x9e6859 : 0x576660, new int[] { x - width - 5, ridge + 2, x - width + 1, ridge - 6,
                     x + 5, ridge - 10, x + width + 4, ridge + 2 });
                 g.Box(0xc3997c, x - 8, ridge - 5, width, 1);
                 g.Box(dark, x, ridge + 6, 7, 64 - ridge - 6);
@@ -1048,7 +1048,7 @@ namespace JalriNia
             /// <summary>
             /// The size must match TileWidth and the 94 rows painted by PaintLand.
             /// </summary>
-            public readonly Bitmap[] Images = { new Bitmap(480, 94), new Bitmap(480, 94), new Bitmap(480, 94) };
+            public readonly Bitmap[] Images = { new Bitmap(TileWidth, 94), new Bitmap(TileWidth, 94), new Bitmap(TileWidth, 94) };
             public void Dispose() { foreach (Bitmap image in Images) image.Dispose(); }
         }
     }
