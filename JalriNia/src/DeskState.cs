@@ -49,12 +49,12 @@ namespace JalriNia {
    // animal 0.
    if(f[0]=="10"){
     if(f.Length!=6)return null;
-    f=new[]{"9",f[1],f[2],f[3],11402.ToString(CultureInfo.InvariantCulture),"1","0","0",f[4],f[5]};
+    f=new[]{"9",f[1],f[2],f[3],Route.StartX.ToString(CultureInfo.InvariantCulture),"1","0","0",f[4],f[5]};
    }else if(f[0]=="5"||f[0]=="7"){
-    bool lost=f[0]=="7";
-    if(f.Length!=5&&(lost||f.Length!=4))return null;
+    bool hasLevel=f[0]=="7";
+    if(f.Length!=5&&(hasLevel||f.Length!=4))return null;
     string volumes=f.Length==5?f[4]:"0";
-    data=string.Format(CultureInfo.InvariantCulture,"{0}\t{1}\t{2}\t{3}\t{4}\t1\t0\t0\t{5}",lost?8:6,f[1],f[2],f[3],11402,volumes);
+    data=string.Format(CultureInfo.InvariantCulture,"{0}\t{1}\t{2}\t{3}\t{4}\t1\t0\t0\t{5}",hasLevel?8:6,f[1],f[2],f[3],Route.StartX,volumes);
     f=data.Split('\t');
    }
    bool userState=f[0]=="9",windowState=userState||f[0]=="8",toggleState=f[0]=="6";
@@ -76,9 +76,9 @@ namespace JalriNia {
    if(userState){
     if(!int.TryParse(f[9],NumberStyles.Integer,CultureInfo.InvariantCulture,out footstepVolume)||!VolumeLevels.IsValid(footstepVolume))return null;
    }
-   // Formats 1 and 2 used another world scale. Their X is range-checked against landmark*4 and
+   // Formats 1 and 2 used another world scale. Their X is range-checked against oldRegionWidth*4 and
    // then converted.
-   int landmark=f[0]=="1"?510:f[0]=="2"?23040:0;
+   int oldRegionWidth=f[0]=="1"?510:f[0]=="2"?23040:0;
    int animal=0;
    if(windowOnly&&(!int.TryParse(f[7],NumberStyles.Integer,CultureInfo.InvariantCulture,out animal)||!Enum.IsDefined(typeof(AnimalKind),animal)))return null;
    int left,top;double scale,playerX;int facing;
@@ -87,8 +87,8 @@ namespace JalriNia {
    if(!int.TryParse(f[1],NumberStyles.Integer,CultureInfo.InvariantCulture,out left)||!int.TryParse(f[2],NumberStyles.Integer,CultureInfo.InvariantCulture,out top)
     ||!double.TryParse(f[3],NumberStyles.Float,CultureInfo.InvariantCulture,out scale)||!double.TryParse(f[4],NumberStyles.Float,CultureInfo.InvariantCulture,out playerX)
     ||!int.TryParse(f[5],NumberStyles.Integer,CultureInfo.InvariantCulture,out facing)||Math.Abs((long)left)>100000||Math.Abs((long)top)>100000
-    ||!(scale>=0.5)||!(scale<=6)||!(playerX>=0)||!(playerX<(landmark==0?276480:landmark*4))||(facing!=-1&&facing!=1)||(f[6]!="0"&&f[6]!="1"))return null;
-   if(landmark!=0)playerX=Biomes.FromPreviousX(playerX,landmark);
+    ||!(scale>=0.5)||!(scale<=6)||!(playerX>=0)||!(playerX<(oldRegionWidth==0?Route.WorldWidth:oldRegionWidth*4))||(facing!=-1&&facing!=1)||(f[6]!="0"&&f[6]!="1"))return null;
+   if(oldRegionWidth!=0)playerX=Biomes.FromPreviousX(playerX,oldRegionWidth);
    return new DeskState(left,top,scale,playerX,facing,f[6]=="1",(AnimalKind)animal,new SoundVolumes(environmentVolume,footstepVolume));
   }
  }

@@ -64,7 +64,7 @@ namespace JalriNia {
       int camera = (int)Route.Wrap(Math.Round(viewX));
       double clock = pet.Clock;
       // Without an explicit time, the sky cycle repeats every 720 seconds of UTC time.
-      Daylight sky = new Daylight(skyTime ?? DateTime.UtcNow.TimeOfDay.TotalSeconds % 720);
+      Daylight sky = new Daylight(skyTime ?? DateTime.UtcNow.TimeOfDay.TotalSeconds % Daylight.DayLength);
       // Sample the shared data once per frame; the landscape layers read dense
       // arrays instead of re-deriving the noise stack for every pixel.
       bool desert = false;
@@ -181,7 +181,7 @@ namespace JalriNia {
       // Find returns the first matching ruins landmark (seed % 4 == 3) within 36 * scale of the
       // pet.
       SceneElement station = sceneryOnly ? null : landmarks.Find(item =>
-        item.style / 6 == (int)Biome.Railway && item.seed % 4 == 3 &&
+        item.style / Biomes.PlacesPerBiome == (int)Biome.Railway && item.seed % 4 == 3 &&
         Math.Abs(Route.Offset(item.x, pet.X)) < 36 * item.scale);
       if (station == null) {
         crossing = null;
@@ -201,17 +201,17 @@ namespace JalriNia {
         // In the water-only pass, depth is ignored; only cave variants 1 and 3 standing over water
         // of at least .12 are drawn.
         if (!waterOnly && item.Depth != depth) continue;
-        Biome biome = (Biome)(item.style / 6);
+        Biome biome = (Biome)(item.style / Biomes.PlacesPerBiome);
         int variant = item.seed % 4;
         if (waterOnly &&
             !(biome == Biome.Cave && (variant == 1 || variant == 3) &&
               WorldTerrain.Water(item.x) >= .12)) continue;
-        int x = ScreenX(item.x, camera); double reach = 130 * item.scale;
+        int x = ScreenX(item.x, camera); double reach = LandmarkReach * item.scale;
         if (x < -reach || x > ViewWidth + reach) continue;
         GraphicsState state = g.Canvas.Save();
         try {
           // This clip covers rows 70 to 93, from the waterline to the bottom of the frame.
-          if (waterOnly) g.Canvas.SetClip(new Rectangle(0, 70, ViewWidth, 24));
+          if (waterOnly) g.Canvas.SetClip(new Rectangle(0, Waterline, ViewWidth, Height - Waterline));
           g.Canvas.TranslateTransform(x, (int)Math.Round(item.y));
           g.Canvas.ScaleTransform((float)item.scale, (float)item.scale);
           int seed = BiomeArt.LandmarkSeed(item);
@@ -274,20 +274,20 @@ namespace JalriNia {
         new Rectangle(0, 0, ViewWidth, Height), ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
       try {
         // Daylight tint, blended toward the cave palette by the cave climate.
-        int fb = (int)(120 + (255 - 120) * sky.Ambient);
-        int fg = (int)(151 + (255 - 151) * sky.Ambient);
-        int fr = (int)(192 + (255 - 192) * sky.Ambient);
+        int dayRed = (int)(120 + (255 - 120) * sky.Ambient);
+        int dayGreen = (int)(151 + (255 - 151) * sky.Ambient);
+        int dayBlue = (int)(192 + (255 - 192) * sky.Ambient);
         int redden = (int)(sky.Twilight * 13);
         for (int y = 0; y < Height; y++) {
           int* row = (int*)((byte*)data.Scan0 + y * data.Stride);
           for (int x = 0; x < ViewWidth; x++) {
             int color = row[x], r = (color >> 16) & 255, g = (color >> 8) & 255, b = color & 255;
             double cv = cave[x];
-            int tb = (int)(fb + (181 - fb) * cv), tg2 = (int)(fg + (207 - fg) * cv), tr = (int)(fr + (241 - fr) * cv);
+            int tintRed = (int)(dayRed + (181 - dayRed) * cv), tintGreen = (int)(dayGreen + (207 - dayGreen) * cv), tintBlue = (int)(dayBlue + (241 - dayBlue) * cv);
             // Only red is clamped, since it alone gets an added term: the twilight redden, faded
             // out in caves.
-            row[x] = Argb(Math.Min(255, r * tb / 255 + (int)(redden * (1.0 - cv))),
-              g * tg2 / 255, b * tr / 255);
+            row[x] = Argb(Math.Min(255, r * tintRed / 255 + (int)(redden * (1.0 - cv))),
+              g * tintGreen / 255, b * tintBlue / 255);
           }
         }
         // Warm elliptical glow around each lantern above the waterline; the
@@ -310,13 +310,13 @@ namespace JalriNia {
             int* row = (int*)((byte*)data.Scan0 + py * data.Stride);
             double vy = (py - cy) / ry;
             for (int px = Math.Max(0, cx - rx); px < Math.Min(ViewWidth, cx + rx + 1); px++) {
-              // facts is 1 at the lantern and 0 on the ellipse edge.
-              double hx = (double)(px - cx) / rx, facts = 1 - hx * hx - vy * vy;
-              if (facts <= 0) continue;
+              // falloff is 1 at the lantern and 0 on the ellipse edge.
+              double hx = (double)(px - cx) / rx, falloff = 1 - hx * hx - vy * vy;
+              if (falloff <= 0) continue;
               int color = row[px];
-              // The brightening is quantised to tenths, e.g. facts .5 with gain .9 gives
+              // The brightening is quantised to tenths, e.g. falloff .5 with gain .9 gives
               // floor(2.25) / 10 = .2, adding 24/14/5.
-              double levels = Math.Floor(facts * facts * gain * 10) / 10;
+              double levels = Math.Floor(falloff * falloff * gain * 10) / 10;
               int r = (color >> 16) & 255, g = (color >> 8) & 255, b = color & 255;
               row[px] = Argb(Math.Min(255, r + (int)(123 * levels)),
                 Math.Min(255, g + (int)(72 * levels)), Math.Min(255, b + (int)(29 * levels)));
@@ -324,12 +324,11 @@ namespace JalriNia {
           }
         }
         // Rows below the waterline mirror the scene above with a ripple.
-        const int Line = Waterline;
-        for (int y = Line; y < Height; y++) {
+        for (int y = Waterline; y < Height; y++) {
           // The mirror compresses the scene 2.7 times upward: depth 0 samples row 69, and the
           // bottom row (depth 23) samples row 7. Changing Height or Waterline can push this index
           // below 0.
-          int depth = y - Line, sample = Line - 1 - depth * 27 / 10;
+          int depth = y - Waterline, sample = Waterline - 1 - depth * 27 / 10;
           int* mirror = (int*)((byte*)data.Scan0 + sample * data.Stride);
           int* here = (int*)((byte*)data.Scan0 + y * data.Stride);
           double ripple = Math.Sin(depth * .83 + time * 2.15) * (1.1 + depth * .19) +
@@ -346,22 +345,22 @@ namespace JalriNia {
             // Without reflection, the mirror term is black, leaving the flat base colour 5/22/33
             // plus glints.
             int taken = reflect ? mirror[shoot] : 0;
-            int base_ = here[x];
+            int underlying = here[x];
             double wave = Math.Sin((x + camera) * .116 - time * 2.3 + depth * .63 + waterFlow[x] * 4.4);
             int glint = wave > .83 && Math.Sin(depth * 1.4 - time * .8) > .05 ? (int)(6 + 13 * sky.Ambient + waterFlow[x] * 8) : 0;
             int r = 5 + (((taken >> 16) & 255) * 53 / 100) + glint;
             int g = 22 + (((taken >> 8) & 255) * 62 / 100) + glint;
             int b = 33 + ((taken & 255) * 65 / 100) + glint;
             // water[x] is the blend weight, scaled to 0..255.
-            here[x] = Argb((r * shown + ((base_ >> 16) & 255) * (255 - shown)) / 255,
-              (g * shown + ((base_ >> 8) & 255) * (255 - shown)) / 255,
-              (b * shown + (base_ & 255) * (255 - shown)) / 255);
+            here[x] = Argb((r * shown + ((underlying >> 16) & 255) * (255 - shown)) / 255,
+              (g * shown + ((underlying >> 8) & 255) * (255 - shown)) / 255,
+              (b * shown + (underlying & 255) * (255 - shown)) / 255);
           }
         }
         // The oasis pools sample the shaded and reflected rows, so they must come last.
         if (!reflect) return;
         foreach (SceneElement item in landmarks)
-          if (item.style / 6 == (int)Biome.Dunes && item.seed % 4 == 1)
+          if (item.style / Biomes.PlacesPerBiome == (int)Biome.Dunes && item.seed % 4 == 1)
             ReflectOasis(data, camera, item, time);
       } finally { Frame.UnlockBits(data); }
     }
@@ -390,7 +389,6 @@ namespace JalriNia {
       }
     }
     private void DrawWaterDetails(Pixels g, int camera, double time, Daylight sky) {
-      const int Line = Waterline;
       // Sites are gathered 41 px past each edge because drift moves them by up to 4 + 13 * speed;
       // after drifting they are culled at 23 px.
       foreach (SceneryField.Site site in SceneryField.Between(SceneryField.Kind.Water, camera - 41, camera + ViewWidth + 41)) {
@@ -402,7 +400,7 @@ namespace JalriNia {
         if (sx < -23 || sx >= ViewWidth + 23) continue;
         double wet = BiomeAtmosphere.Fade(.3, .52, WorldTerrain.Water(x));
         if (wet == 0) continue;
-        int y = Line + 3 + (int)(SceneryField.Unit(seed, 661) * 18);
+        int y = Waterline + 3 + (int)(SceneryField.Unit(seed, 661) * 18);
         Biome biome = Biomes.At(site.X);
         int kind = (int)(SceneryField.Unit(seed, 633) * 5);
         double brighten = .56 + sky.Ambient * .44;

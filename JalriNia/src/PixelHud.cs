@@ -53,9 +53,9 @@ namespace JalriNia {
   private static void DrawRideStatus(InkPixels p,Rectangle bounds,string arrival){
    int x=bounds.Left+Inset,y=bounds.Top+HeaderTop;
    int maximumWidth=SettingsBounds(bounds).Left-Gap-x-16;
-   string message=arrival+"，到站后移动下车";
+   string message=arrival+"，"+Route.DisembarkHint;
    bool fitsOnOneLine=InkPixels.Measure(message)<=maximumWidth;
-   string top=fitsOnOneLine?message:InkPixels.Fit(arrival+"，",maximumWidth),bottom=fitsOnOneLine?string.Empty:InkPixels.Fit("到站后移动下车",maximumWidth);
+   string top=fitsOnOneLine?message:InkPixels.Fit(arrival+"，",maximumWidth),bottom=fitsOnOneLine?string.Empty:InkPixels.Fit(Route.DisembarkHint,maximumWidth);
    int width=16+Math.Max(InkPixels.Measure(top),InkPixels.Measure(bottom)),line=16;
    Plate(p,x,y,width,HeaderHeight+(bottom.Length==0?0:line));p.Text(top,x+8,y+4,Ink);
    if(bottom.Length!=0)p.Text(bottom,x+8,y+4+line,Ink);
@@ -92,20 +92,20 @@ namespace JalriNia {
   /// Example: 20 pixels gives 2.5, which rounds to 3m; -20 gives -3m.
   /// </summary>
   internal static string FormatDistance(double worldPixels){//显示米不显示像素。1m=8像素，整数米，舍入向远离0
-   int m=(int)Math.Round(worldPixels/8,MidpointRounding.AwayFromZero);return m.ToString(CultureInfo.InvariantCulture)+"m";
+   int m=(int)Math.Round(worldPixels/Route.WorldPixelsPerMeter,MidpointRounding.AwayFromZero);return m.ToString(CultureInfo.InvariantCulture)+"m";
   }
   private static void DrawReadouts(InkPixels p,Rectangle bounds,double playerX,int? onlineCount){
-   double pw,bw;Route.StationDistances(playerX,out pw,out bw);
-   string park=FormatDistance(pw),ball=FormatDistance(bw);
+   double leftDistance,rightDistance;Route.StationDistances(playerX,out leftDistance,out rightDistance);
+   string leftText=FormatDistance(leftDistance),rightText=FormatDistance(rightDistance);
    int y=bounds.Bottom-Inset-7-7;
-   DrawReadout(p,park,bounds.Left+Inset,y);DrawReadout(p,ball,bounds.Right-Inset-InkPixels.Measure(ball),y);
+   DrawReadout(p,leftText,bounds.Left+Inset,y);DrawReadout(p,rightText,bounds.Right-Inset-InkPixels.Measure(rightText),y);
    if(onlineCount!=null){
     string text="当前在线："+onlineCount.Value.ToString(CultureInfo.InvariantCulture);
     // The count is centred. If it would come within 4 pixels of either distance label, it moves up
     // one text row (14) plus 4 pixels.
     int center=bounds.Left+(bounds.Width-InkPixels.Measure(text))/2;
-    int parkRight=bounds.Left+Inset+InkPixels.Measure(park),ballLeft=bounds.Right-Inset-InkPixels.Measure(ball);
-    bool sameLine=center>=parkRight+4&&center+InkPixels.Measure(text)<=ballLeft-4;
+    int leftTextRight=bounds.Left+Inset+InkPixels.Measure(leftText),rightTextLeft=bounds.Right-Inset-InkPixels.Measure(rightText);
+    bool sameLine=center>=leftTextRight+4&&center+InkPixels.Measure(text)<=rightTextLeft-4;
     DrawReadout(p,text,center,sameLine?y:y-14-4);
    }
   }

@@ -57,11 +57,11 @@ namespace JalriNia
       }
 
       // The outer pool is 8 px wider per side at two-thirds alpha.
-      int reach_threshold=reach+8;
-      int pool_alpha=(int)(155*Light);
-      g.Box(Color.FromArgb(pool_alpha*2/3,246,188,105),x-reach_threshold,
-        ground-1,reach_threshold*2+1,2);
-      g.Box(Color.FromArgb(pool_alpha,255,237,166),x-reach,ground-2,
+      int outerReach=reach+8;
+      int poolAlpha=(int)(155*Light);
+      g.Box(Color.FromArgb(poolAlpha*2/3,246,188,105),x-outerReach,
+        ground-1,outerReach*2+1,2);
+      g.Box(Color.FromArgb(poolAlpha,255,237,166),x-reach,ground-2,
         reach*2+1,2);
       for(int i=0;i<7;i++)
       {
@@ -69,7 +69,7 @@ namespace JalriNia
         // Motes alternate sides and rise 6..37 px, plus up to 9 px more as Opacity falls.
         int rise=6+(i*11)%32+(int)Math.Round((1-Opacity)*9);
         int drift=side*(4+(i*5)%(reach+4));
-        g.Box(Color.FromArgb(pool_alpha,255,246,201),x+drift,ring-rise,
+        g.Box(Color.FromArgb(poolAlpha,255,246,201),x+drift,ring-rise,
           1+(i%3==0?1:0),1);
       }
     }

@@ -72,10 +72,10 @@ internal static class Program {
   /// <summary>
   /// The resource name must match the embedded icon. The Size picks the closest image in the icon.
   /// </summary>
-  internal static System.Drawing.Icon LoadAppIcon(System.Drawing.Size size) {
+  internal static Icon LoadAppIcon(Size size) {
     using (Stream stream =
             typeof(Program).Assembly.GetManifestResourceStream("JalriNia.AppIcon.ico"))
-      return new System.Drawing.Icon(stream, size);
+      return new Icon(stream, size);
   }
 
   private static int Verify(string preview) {
@@ -177,8 +177,8 @@ internal static class Program {
     Daylight day = new Daylight(360);
     Pet pet = new Pet();
     pet.Clock = 8;
-    using (Bitmap still = new Bitmap(280, 94))
-    using (Bitmap turned = new Bitmap(280, 94)) {
+    using (Bitmap still = new Bitmap(Grove.Width, Grove.Height))
+    using (Bitmap turned = new Bitmap(Grove.Width, Grove.Height)) {
       int[] cameras = { 276476, 1000, 46380, 115600, 138840 };
       for (int k = 0; k < cameras.Length; k++) {
         int camera = cameras[k];
@@ -250,13 +250,13 @@ internal static class Program {
       BiomeAtmosphere atmosphere, Bitmap image, Pet actor, int camera,
       Daylight sky, bool react) {
     using (Grove.Pixels canvas = new Grove.Pixels(image)) {
-      canvas.Canvas.Clear(System.Drawing.Color.Transparent);
+      canvas.Canvas.Clear(Color.Transparent);
       // Screen column of the actor: half the width plus the route offset from the view centre to
       // the actor.
-      int worldCenter = (int)Math.Round(image.Width / 2.0 +
+      int actorScreenX = (int)Math.Round(image.Width / 2.0 +
         Route.Offset(camera + image.Width / 2.0, actor.X));
       atmosphere.Air(canvas, camera, image.Width, actor,
-        worldCenter, sky, react);
+        actorScreenX, sky, react);
     }
   }
   /// <summary>
@@ -283,7 +283,7 @@ internal static class Program {
           "The bus starts from rest when the ten-second dwell ends.");
     timed.SetPhase(11.5);
     double halfSpeedDistance = timed.X - Route.Station(0);
-    if (halfSpeedDistance <= 0 || halfSpeedDistance >= 101.49779735682819 ||
+    if (halfSpeedDistance <= 0 || halfSpeedDistance >= Route.CruiseSpeed ||
         timed.SpeedFraction != .5)
       throw new InvalidOperationException(
           "Starting buses reach half speed midway through the ramp.");

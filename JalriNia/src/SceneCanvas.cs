@@ -183,7 +183,7 @@ internal sealed class SceneCanvas : Control
         camera = (int)Route.Wrap(Math.Round(center - ViewWidth / 2.0));
         // The picture is 94 units tall, the same bound that clamps y when dragging. It is centred
         // in the preview and then offset by verticalShift.
-        int pictureHeight = (int)Math.Round(94 * zoom);
+        int pictureHeight = (int)Math.Round(Grove.Height * zoom);
         picture = new Rectangle(0, (PreviewHeight - pictureHeight) / 2 + verticalShift,
             (int)Math.Round(required * zoom), pictureHeight);
     }
@@ -241,7 +241,7 @@ internal sealed class SceneCanvas : Control
 
     private RectangleF SoundClip(SceneElement item)
     {
-        // Lane index counts from Birds, so the sound kinds must be Birds and the three values
+        // Lane index counts from WaterSound, so the sound kinds must be WaterSound and the three values
         // after it. TrackColors is indexed the same way.
         int lane = (int)item.kind - (int)ElementKind.WaterSound;
         float width = (float)(item.width * zoom);
@@ -405,7 +405,7 @@ internal sealed class SceneCanvas : Control
             SceneElement dragged = Selected.Copy();
             // Dividing by parallax keeps a layered item under the cursor.
             dragged.x = Route.Wrap(Math.Round(startX + (e.X - origin.X) / (zoom * dragged.Parallax)));
-            dragged.y = Math.Max(0, Math.Min(94, Math.Round(startY + (e.Y - origin.Y) / zoom)));
+            dragged.y = Math.Max(0, Math.Min(Grove.Height, Math.Round(startY + (e.Y - origin.Y) / zoom)));
             Selected = dragged;
             // Unlike interval drags, object drags report on every move.
             Edited?.Invoke(dragged);
@@ -476,7 +476,7 @@ internal sealed class SceneCanvas : Control
         // e.X 200, zoom 4 gives worldX 1050. At zoom 2 in 800 px, center becomes 1150 and camera
         // 950, and 950 + 200/2 = 1050.
         center = Route.Wrap(worldX + ClientSize.Width / (2.0 * zoom) - e.X / zoom);
-        int pictureHeight = (int)Math.Round(94 * zoom);
+        int pictureHeight = (int)Math.Round(Grove.Height * zoom);
         int limit = Math.Max(0, (pictureHeight - PreviewHeight) / 2);
         // Shift that keeps worldY under the cursor. Clamping to limit forces 0 when the picture
         // fits, so it stays centred.
@@ -485,7 +485,7 @@ internal sealed class SceneCanvas : Control
         RefreshView();
     }
 
-    private static double ClampSoundWidth(double width) => Math.Max(16, Math.Min(23040, width));
+    private static double ClampSoundWidth(double width) => Math.Max(SceneElement.MinSoundWidth, Math.Min(SceneElement.MaxSoundWidth, width));
 
     /// <summary>Exercise the exact sound-track gestures through the canvas path used by the mouse.</summary>
     internal void VerifySoundGestures(SceneElement source)

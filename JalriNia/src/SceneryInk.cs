@@ -69,7 +69,7 @@ namespace JalriNia
         {
             bool pine = item.kind == ElementKind.Pine;
             bool birch = item.kind == ElementKind.Birch;
-            if (pine && item.style / 6 == (int)Biome.Snow)
+            if (pine && item.style / Biomes.PlacesPerBiome == (int)Biome.Snow)
                 return 6;
             double trunk = TreeHeight(item.seed, pine, birch) * .56;
             double tilt = TreeTilt(item.seed, pine);
@@ -91,7 +91,7 @@ namespace JalriNia
         public static void Tree(Grove.Pixels g, SceneElement item)
         {
             // The biome is style / 6. The remainder is ignored here.
-            Biome biome = (Biome)(item.style / 6);
+            Biome biome = (Biome)(item.style / Biomes.PlacesPerBiome);
             int seed = item.seed;
             int leaf = Biomes.Palette[(int)biome, 6];
             if (biome == Biome.Maple) leaf = 0xCD774D;
@@ -200,7 +200,7 @@ namespace JalriNia
         public static void GroundGrowth(Grove.Pixels g, SceneElement item,
             double time, double bend)
         {
-            Biome biome = (Biome)(item.style / 6);
+            Biome biome = (Biome)(item.style / Biomes.PlacesPerBiome);
             int seed = item.seed;
             if (BiomeArt.RegionalGrowth(g, biome, seed, time, bend)) return;
             int blades = I(seed, 918, 3, biome == Biome.Lake ? 8 : 7);
@@ -247,7 +247,7 @@ namespace JalriNia
         public static void BoulderGroup(Grove.Pixels g, SceneElement item)
         {
             int seed = item.seed;
-            Biome biome = (Biome)(item.style / 6);
+            Biome biome = (Biome)(item.style / Biomes.PlacesPerBiome);
             int stone = biome == Biome.Dunes ? 0xB38762 :
                 biome == Biome.Lake ? 0x677D72 : Stone;
             int rocks = I(seed, 33, 3, 8);
@@ -313,7 +313,7 @@ namespace JalriNia
         public static void Building(Grove.Pixels g, SceneElement item)
         {
             int seed = item.seed;
-            Biome biome = (Biome)(item.style / 6);
+            Biome biome = (Biome)(item.style / Biomes.PlacesPerBiome);
             // MovingIvy recomputes half with the same offset and range. Both must change together
             // or the vine leaves the wall.
             int half = I(seed, 493, item.kind == ElementKind.Barn ? 19 : 13,
@@ -390,7 +390,7 @@ namespace JalriNia
         /// </summary>
         private static bool HasIvy(SceneElement item)
         {
-            return R(item.seed, 1061) > .42 && item.style / 6 != 11;
+            return R(item.seed, 1061) > .42 && item.style / Biomes.PlacesPerBiome != (int)Biome.Dunes;
         }
         public static void MovingIvy(Grove.Pixels g, SceneElement item,
             double time, double distance)
@@ -470,7 +470,7 @@ namespace JalriNia
             double clock, double ambient)
         {
             int seed = item.seed;
-            Biome biome = (Biome)(item.style / 6);
+            Biome biome = (Biome)(item.style / Biomes.PlacesPerBiome);
             // ambient 1 leaves colours unchanged. Each 0.1 below or above darkens or warms by
             // about 2.
             int warmth = (int)((ambient - 1) * 18);

@@ -233,13 +233,13 @@ namespace JalriNia {
             Recording clip = motion == MotionEvent.Land ? Recording.Touchdown
                 : motion == MotionEvent.Jump ? Recording.Takeoff : Recording.StepA;
             var player = new Mixer();
-            player.Trigger(clip, motion == MotionEvent.Step ? 0.09 : 0.56, 0);
+            player.Trigger(clip, motion == MotionEvent.Step ? FootstepVolume : 0.56, 0);
             return RenderPreview(Acoustics.Silence, 0.4, player);
         }
 
         static byte[] RenderPreview(Acoustics mix, double seconds, Mixer player = null) {
             // At 3.5 s, this gives 77175 frames, 308700 data bytes and a RIFF size of 308736.
-            int frames = (int)(seconds * 22050);
+            int frames = (int)(seconds * Rate);
             var block = new short[Frames * 2];
             player = player ?? new Mixer();
             using (var output = new MemoryStream())
@@ -251,8 +251,8 @@ namespace JalriNia {
                 writer.Write(16);
                 writer.Write((short)1);
                 writer.Write((short)2);
-                writer.Write(22050);
-                writer.Write(22050 * 4);
+                writer.Write(Rate);
+                writer.Write(Rate * 4);
                 writer.Write((short)4);
                 writer.Write((short)16);
                 writer.Write(new char[] { 'd', 'a', 't', 'a' });
@@ -279,15 +279,15 @@ namespace JalriNia {
                 WorldTerrain.PlaceCenter(0), 0, 0, 1, 1, 180, 1);
             var lake = SceneElement.Make("+check-lake", ElementKind.WaterSound,
                 WorldTerrain.PlaceCenter(6), 0, 0, 1, 1, 180, 1);
-            var start = PreviewAmbience(shore);
-            var hillside = PreviewAmbience(lake);
+            var shorePreview = PreviewAmbience(shore);
+            var lakePreview = PreviewAmbience(lake);
             bool voiced = false, differentBed = false;
             // Starts at 44 to skip the WAV header.
-            for (int i = 44; i < start.Length; i++) {
-                voiced |= start[i] != 0;
-                differentBed |= start[i] != hillside[i];
+            for (int i = 44; i < shorePreview.Length; i++) {
+                voiced |= shorePreview[i] != 0;
+                differentBed |= shorePreview[i] != lakePreview[i];
             }
-            if (start[0] != 'R' || !voiced || !differentBed) {
+            if (shorePreview[0] != 'R' || !voiced || !differentBed) {
                 throw new InvalidDataException("The environment tracks must preview their local sound recordings.");
             }
         }
@@ -480,8 +480,8 @@ namespace JalriNia {
             /// </summary>
             static readonly double CabinLowPass = 1 - Math.Exp(-2 * Math.PI * 820.0 / Rate);
             const double OutsideLevelInCabin = 0.55;   // overall outdoor rejection
-            const int Motor = 14;
-            static readonly int Count = 23;
+            const int Motor = (int)Recording.BusMoving;
+            static readonly int Count = (int)Recording.Count;
             readonly short[][] bank = SoundBank.Samples;
             readonly double[] bus = new double[Frames * 2];
             readonly double[] steps = new double[Frames * 2];

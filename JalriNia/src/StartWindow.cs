@@ -531,9 +531,9 @@ namespace JalriNia {
         private static Bitmap CreateArtwork() {
             using (var world = new Grove(272)) {
                 int target = Route.Station(1) + 365;
-                Pet bird = new Pet();
-                bird.SetOnTrail(target + 77);
-                world.Render(target, bird, new Route(), true, 522);
+                Pet pet = new Pet();
+                pet.SetOnTrail(target + 77);
+                world.Render(target, pet, new Route(), true, 522);
                 // Cloned because the frame belongs to the Grove, which is disposed on leaving the
                 // using block.
                 return (Bitmap)world.Frame.Clone();
