@@ -24,7 +24,7 @@ namespace JalriNia {
     }
 
     public void Air(
-      Pixels g, int camera, int width, Pet pet, int foxX, Daylight sky, bool react) {
+      Pixels g, int camera, int width, Pet pet, int petX, Daylight sky, bool react) {
       double time = pet.Clock;
       // After the clock jumps backwards, stored Seen times lie in the future. Their age would
       // clamp to zero and they would never decay, so they are dropped instead.
@@ -156,13 +156,13 @@ namespace JalriNia {
         }
       }
       // Breath shows only when the pet stands in snow, is awake and its column is on screen.
-      if (Biomes.At(pet.X) == Biome.Snow && foxX >= 0 && foxX < width && !pet.Sleeping) {
+      if (Biomes.At(pet.X) == Biome.Snow && petX >= 0 && petX < width && !pet.Sleeping) {
         // Period of 2.4 s, puff visible for the first .75 s. At time 5.0, puff is .2, which is 27%
         // of the way through.
         double puff = time % 2.4;
         if (puff < .75)
           g.Box(ColorAt(0xE2EBE8, CycleOpacity(puff / .75) * .68),
-            foxX + pet.Facing * (14 + (int)(puff * 12)),
+            petX + pet.Facing * (14 + (int)(puff * 12)),
             55 - (int)pet.Height - (int)(puff * 7), 3 + (int)(puff * 5), 2);
       }
       Wildlife(g, camera, width, pet, sky, react, delta);
@@ -201,16 +201,16 @@ namespace JalriNia {
         double opacity = day * Math.Max(wake.Strength,
           Fade(.16, .56, Math.Sin(fly * .25 + phase * 10)));
         if (opacity <= 0) continue;
-        int aircraft = Project(camera, width, passing + wake.Drift * 37);
+        int birdX = Project(camera, width, passing + wake.Drift * 37);
         // Startled birds climb up to 17 px.
         int height = (shore ? 26 : 39) + (int)Math.Round(Math.Sin(fly * .65) * 4
           - wake.Strength * 17);
         int sway = (int)Math.Round(Math.Sin(fly * 6) * 3);
         Color color = ColorAt(shore ? 0xE1E4CA : 0x536D61, opacity);
         // Two lines make the wings, and sway flaps their tips.
-        BiomeArt.Line(g, color, aircraft - 4, height - sway, aircraft, height + 1, 1);
-        BiomeArt.Line(g, color, aircraft, height + 1, aircraft + 4, height - sway, 1);
-        g.Box(color, aircraft, height, 2, 2);
+        BiomeArt.Line(g, color, birdX - 4, height - sway, birdX, height + 1, 1);
+        BiomeArt.Line(g, color, birdX, height + 1, birdX + 4, height - sway, 1);
+        g.Box(color, birdX, height, 2, 2);
       }
     }
 
@@ -219,7 +219,7 @@ namespace JalriNia {
     /// are offset by 276480 so they never collide with an air site at the same X.
     /// </summary>
     private Wake React(SceneryField.Site site, Pet pet, bool react, double dt, bool bird) {
-      int key = site.X + (bird ? 276480 : 0);
+      int key = site.X + (bird ? Route.WorldWidth : 0);
       // Distance is measured from a point ahead of the pet in its facing direction: 16 px for
       // birds, 4 px otherwise.
       double route = Math.Abs(Route.Offset(pet.X, site.X) - pet.Facing*(bird ? 16 : 4));
@@ -280,9 +280,9 @@ namespace JalriNia {
         int low = 78 + (int)(SceneryField.Terrain(world - time * 5, 108, 1777) * 9);
         int high = 85 + (int)(SceneryField.Terrain(world + time * 3, 77, 1783) * 6);
         // Both cloud layers fill from their top edge down to row 94.
-        g.Box(ColorAt(0xC5D0DE, cloud * .74), x, low, 1, 94 - low);
+        g.Box(ColorAt(0xC5D0DE, cloud * .74), x, low, 1, Grove.Height - low);
         g.Box(ColorAt(0xE1E7EB, cloud * .83), x, low, 1, 4);
-        g.Box(ColorAt(0xE2E7EB, cloud * .81), x, high, 1, 94 - high);
+        g.Box(ColorAt(0xE2E7EB, cloud * .81), x, high, 1, Grove.Height - high);
         g.Box(ColorAt(0xB9C9DA, cloud * .63), x, high + 3, 1, 3);
       }
     }

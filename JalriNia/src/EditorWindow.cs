@@ -34,7 +34,7 @@ namespace JalriNia {
     /// The width limits 16–23040 match the length check in UpdateFields.
     /// </summary>
     readonly NumericUpDown xField = Number(0, 276479, 0), yField = Number(0, 94, 0), scaleField = Number(25, 400, 0, 5);
-    readonly NumericUpDown endField = Number(0, 276479, 1), widthField = Number(16, 23040, 1, 16), volumeField = Number(0, 200, 0, 5);
+    readonly NumericUpDown endField = Number(0, 276479, 1), widthField = Number(SceneElement.MinSoundWidth, SceneElement.MaxSoundWidth, 1, 16), volumeField = Number(0, 200, 0, 5);
     readonly Label measureLabel = TextLabel("大小 %", Dim), xLabel = TextLabel("横坐标 X", Dim), yLabel = TextLabel("高度坐标 Y", Dim), volumeLabel = TextLabel("音量 %", Dim);
     readonly Panel inspector = new Panel { Dock = DockStyle.Fill, Padding = new Padding(14), BackColor = Surface };
     readonly Panel elementPanel = new Panel { Dock = DockStyle.Fill };
@@ -133,7 +133,7 @@ namespace JalriNia {
         // OR-ing in the alpha byte hands the dialog an opaque colour, for example 0x3A5F2B becomes
         // ARGB FF3A5F2B. The mask strips the alpha again, so PathRgb always holds 24 bits and
         // pathColor reads like "#3A5F2B".
-        using (ColorDialog dialog = new ColorDialog { Color = Color.FromArgb(here.PathRgb | -16777216) }) if (dialog.ShowDialog(this) == DialogResult.OK) { here.PathRgb = dialog.Color.ToArgb() & 0xFFFFFF; here.pathColor = "#" + here.PathRgb.ToString("X6"); DirtyTerrain(); SyncTerrain(); }
+        using (ColorDialog dialog = new ColorDialog { Color = Color.FromArgb(here.PathRgb | unchecked((int)0xFF000000)) }) if (dialog.ShowDialog(this) == DialogResult.OK) { here.PathRgb = dialog.Color.ToArgb() & 0xFFFFFF; here.pathColor = "#" + here.PathRgb.ToString("X6"); DirtyTerrain(); SyncTerrain(); }
       }, false);      Control[] controls = { locationName, water, foliage, relief, pathColor, landmark };
       string[] labels = { "地点名称", "水岸 %", "植被 %", "远景起伏 %", "步道颜色", "默认地标" };
       for (int i = 0; i < controls.Length; i++) { layout.Controls.Add(TextLabel(labels[i], Dim), 0, i + 1); layout.Controls.Add(controls[i], 1, i + 1); }
@@ -146,7 +146,7 @@ namespace JalriNia {
       for (int i = 0; i <= 22; i++) if (mode == 1 ? i >= 15 && i <= 18 : i < 15 || i > 21) types.Items.Add(new KindRow((ElementKind)i));
       // Signature rows cover 12 landmarks with 4 variants each. The style is landmark × 6, so
       // landmark 3 gets style 18.
-      if (mode == 0) { types.Items.Add(new KindRow(ElementKind.Foreground)); for (int landmark = 0; landmark < 12; landmark++) for (int variant = 0; variant < 4; variant++) types.Items.Add(new KindRow(ElementKind.Signature, landmark * 6, variant)); }
+      if (mode == 0) { types.Items.Add(new KindRow(ElementKind.Foreground)); for (int landmark = 0; landmark < Biomes.Count; landmark++) for (int variant = 0; variant < 4; variant++) types.Items.Add(new KindRow(ElementKind.Signature, landmark * Biomes.PlacesPerBiome, variant)); }
       if (types.Items.Count > 0) types.SelectedIndex = 0;
       // The maximum is raised to 276479.9 to match the one decimal used in sound mode. This
       // happens before SyncItem fills the fields.
@@ -165,7 +165,7 @@ namespace JalriNia {
     /// Rebuilt under the updating flag, so restoring the index does not move the view. The 72
     /// entries are indexed like WorldTerrain.PlaceName and PlaceCenter.
     /// </summary>
-    void RebuildPlaces() { updating = true; places.BeginUpdate(); places.Items.Clear(); for (int i = 0; i < 72; i++) places.Items.Add(WorldTerrain.PlaceName(i)); places.SelectedIndex = WorldTerrain.SectionAt(view.Center); places.EndUpdate(); updating = false; }
+    void RebuildPlaces() { updating = true; places.BeginUpdate(); places.Items.Clear(); for (int i = 0; i < TerrainConfig.LocationCount; i++) places.Items.Add(WorldTerrain.PlaceName(i)); places.SelectedIndex = WorldTerrain.SectionAt(view.Center); places.EndUpdate(); updating = false; }
     void SyncTerrain() {
       // pathColor is assigned in BuildTerrainInspector. Until then there are no terrain controls
       // to fill.
@@ -210,7 +210,7 @@ namespace JalriNia {
         // Wrapping the difference gives a positive length for a range that crosses the world seam.
         // With a world length of 276480, start 276450 and end 60 give 90. An out-of-range length
         // only shows a message: the document is untouched and the field keeps the rejected value.
-        if (field == xField || field == endField) { edited.width = Route.Wrap(end - start); if (edited.width < 16 || edited.width > 23040) { status.Text = "起点到终点的长度应介于 " + 16 + " 和 " + 23040 + "。"; return; } }
+        if (field == xField || field == endField) { edited.width = Route.Wrap(end - start); if (edited.width < SceneElement.MinSoundWidth || edited.width > SceneElement.MaxSoundWidth) { status.Text = "起点到终点的长度应介于 " + SceneElement.MinSoundWidth + " 和 " + SceneElement.MaxSoundWidth + "。"; return; } }
         if (field == widthField) edited.width = (double)widthField.Value;
         // The stored x is the range centre. For example, start 100 with width 200 gives x 200.
         // Volume-only edits skip this, so the centre does not drift from rounding.
@@ -319,7 +319,7 @@ namespace JalriNia {
         if (e.Index < 0) return;
         bool selected = (e.State & DrawItemState.Selected) != 0;
         using (SolidBrush fill = new SolidBrush(selected ? Border : Background)) e.Graphics.FillRectangle(fill, e.Bounds);
-        Rectangle text = e.Bounds; text = new Rectangle(text.X + 5, e.Bounds.Y, e.Bounds.Width - 8, e.Bounds.Height);
+        Rectangle text = new Rectangle(e.Bounds.X + 5, e.Bounds.Y, e.Bounds.Width - 8, e.Bounds.Height);
         TextRenderer.DrawText(e.Graphics, box.GetItemText(box.Items[e.Index]), box.Font, text, TextColor, TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
       };
       return box;
@@ -330,7 +330,7 @@ namespace JalriNia {
       /// <summary>
       /// Style / 6 recovers the landmark row, for example style 18 gives row 3.
       /// </summary>
-      public override string ToString() { return Kind != ElementKind.Signature ? ElementKindName(Kind) : Biomes.Landmarks[Style / 6, Variant]; }
+      public override string ToString() { return Kind != ElementKind.Signature ? ElementKindName(Kind) : Biomes.Landmarks[Style / Biomes.PlacesPerBiome, Variant]; }
     }
     sealed class UndoStep {
       public readonly string Id; public readonly SceneElement Before;
@@ -346,7 +346,7 @@ namespace JalriNia {
     /// failure throws with the expected behaviour as its message.
     /// </summary>
     internal static void Verify(string output) {
-      ActionTimeline.Verify(); Soundscape.VerifyEditorAudio(); TerrainConfig sample = WorldTerrain.Defaults(); EditorWindow window = new EditorWindow(sample, 11402, AnimalKind.Fox) { verification = true };
+      ActionTimeline.Verify(); Soundscape.VerifyEditorAudio(); TerrainConfig sample = WorldTerrain.Defaults(); EditorWindow window = new EditorWindow(sample, Route.StartX, AnimalKind.Fox) { verification = true };
       try {
         window.Show(); Application.DoEvents(); window.view.MoveCenter(Biomes.LandmarkX(4, 1)); window.view.SetZoom(5);
         SceneElement landmark = window.view.VisibleItems().Find(item => item.kind == ElementKind.Signature); if (landmark == null) throw new InvalidOperationException("Default landmarks are editable.");
@@ -391,7 +391,7 @@ namespace JalriNia {
       SceneElement merged = view.Selected;
       if (merged.width != 240 || merged.volume != 1.1 || !merged.interval || config.elements.Exists(item => item.id == seamB.id) || !WorldTerrain.SoundTracks(276381, 276382, false).Exists(item => item.id == merged.id)) throw new InvalidOperationException("Merging clips across the seam must retain the union and greatest volume.");
       // The thumb must span past 276480 while the view straddles the seam.
-      view.VerifySoundGestures(merged); if (scroll.Start != view.LeftEdge || scroll.Span != view.ViewWidth || scroll.Start + scroll.Span <= 276480) throw new InvalidOperationException("The navigation thumb must reflect the wrapped overview viewport.");
+      view.VerifySoundGestures(merged); if (scroll.Start != view.LeftEdge || scroll.Span != view.ViewWidth || scroll.Start + scroll.Span <= Route.WorldWidth) throw new InvalidOperationException("The navigation thumb must reflect the wrapped overview viewport.");
       scroll.VerifyDrag(); view.MoveCenter(pocket); view.SelectItem(WorldTerrain.SoundTracks(pocket, pocket, false).Find(item => item.kind == ElementKind.WaterSound));
     }
   }

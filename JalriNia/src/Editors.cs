@@ -133,7 +133,7 @@ namespace JalriNia {
     /// </summary>
     internal void VerifyTrack() {
       action.SelectedIndex = 2; Seek(.33881578947368424);
-      if (timeline.Lift <= 0 || timeline.Cues.Count != 2 || timeline.Cues[1].Time != .6776315789473685)
+      if (timeline.Lift <= 0 || timeline.Cues.Count != 2 || timeline.Cues[1].Time != Pet.JumpDuration)
         throw new InvalidOperationException("The jump preview must align both audio cues with its animation.");
       action.SelectedIndex = 1; Seek(timeline.Cues[1].Time);
     }
@@ -170,9 +170,9 @@ namespace JalriNia {
         Color dim = EditorWindow.Dim;
         TextRenderer.DrawText(g, "动作帧", Font, new Point(10,37), dim);
         // Audio gets a third lane only when the selected motion has cues; frame lanes stay normal-sized.
-        bool footfalls = Timeline.Cues.Count > 0;
-        int frameBottom = footfalls ? 96 : 61;
-        if (footfalls) TextRenderer.DrawText(g, "动作音效", Font, new Point(10,72), dim);
+        bool hasCues = Timeline.Cues.Count > 0;
+        int frameBottom = hasCues ? 96 : 61;
+        if (hasCues) TextRenderer.DrawText(g, "动作音效", Font, new Point(10,72), dim);
         using (Pen border = new Pen(EditorWindow.Border))
         using (SolidBrush surface = new SolidBrush(EditorWindow.Background))
         using (SolidBrush first = new SolidBrush(Color.FromArgb(69,101,88)))
@@ -187,7 +187,7 @@ namespace JalriNia {
             TextRenderer.DrawText(g, (int)Math.Round(time * 1000) + " ms", Font, new Point((int)x, 4), dim);
           }
           g.FillRectangle(surface, Gutter, 31, WidthOfTrack, 28);
-          if (footfalls) g.FillRectangle(surface, Gutter, 66, WidthOfTrack, 28);
+          if (hasCues) g.FillRectangle(surface, Gutter, 66, WidthOfTrack, 28);
           // Frames holds boundaries, so there is one cell fewer than there are entries. Cells
           // alternate brushes and get a number only when at least 24 px wide.
           for (int i = 0; i < Timeline.Frames.Length - 1; i++) {
@@ -254,16 +254,16 @@ namespace JalriNia {
     }
     internal void SetView(double start, double width) {
       // The span is limited to one full loop, so a view wraps at most once.
-      left = Route.Wrap(start); span = Math.Max(0, Math.Min(276480.0, width));
+      left = Route.Wrap(start); span = Math.Max(0, Math.Min(Route.WorldWidth, width));
       AccessibleDescription = RangeLabel(); Invalidate();
     }
     string RangeLabel() {
       return "视野 X " + Coordinate(left) + " → " + Coordinate(Route.Wrap(left + span)) +
-        (left + span >= 276480.0 ? "  跨环线接缝" : "") + "     ·     宽 " + Coordinate(span);
+        (left + span >= Route.WorldWidth ? "  跨环线接缝" : "") + "     ·     宽 " + Coordinate(span);
     }
-    static string Coordinate(double value) { return value.ToString("N0", System.Globalization.CultureInfo.InvariantCulture); }
+    static string Coordinate(double value) { return value.ToString("N0", CultureInfo.InvariantCulture); }
     int TrackWidth { get { return Math.Max(1, ClientSize.Width - Inset * 2); } }
-    float TrackX(double x) { return Inset + (float)(TrackWidth * x / 276480.0); }
+    float TrackX(double x) { return Inset + (float)(TrackWidth * x / Route.WorldWidth); }
 
     protected override void OnPaint(PaintEventArgs e) {
       base.OnPaint(e);
@@ -272,16 +272,16 @@ namespace JalriNia {
       using (var border = new Pen(EditorWindow.Border))
       using (var thumb = new SolidBrush(EditorWindow.Amber)) {
         e.Graphics.FillRectangle(track, Inset, 9, TrackWidth, 12);
-        for (int i = 0; i <= 12; i++) {
+        for (int i = 0; i <= Biomes.Count; i++) {
           // 12 ticks of 23040 cover 276480, giving 13 lines including both ends.
-          float x = TrackX(i * 23040.0);
+          float x = TrackX(i * (double)Route.RegionWidth);
           e.Graphics.DrawLine(border, x, 9, x, 21);
         }
         double end = left + span;
         // A view that crosses the seam is drawn as two pieces. For example, start 270000 with span
         // 10000 draws 270000..276480 and 0..3520.
-        DrawThumb(e.Graphics, thumb, left, Math.Min(end, 276480.0));
-        if (end > 276480.0) DrawThumb(e.Graphics, thumb, 0, end - 276480.0);
+        DrawThumb(e.Graphics, thumb, left, Math.Min(end, Route.WorldWidth));
+        if (end > Route.WorldWidth) DrawThumb(e.Graphics, thumb, 0, end - Route.WorldWidth);
       }
       TextRenderer.DrawText(e.Graphics, RangeLabel(), Font, new Rectangle(Inset, 25, TrackWidth, 24),
         EditorWindow.TextColor, TextFormatFlags.EndEllipsis | TextFormatFlags.HorizontalCenter | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
@@ -293,7 +293,7 @@ namespace JalriNia {
       graphics.FillRectangle(brush, Math.Min(TrackX(from), Inset + TrackWidth - 1), 8,
         Math.Max(1, TrackX(to) - TrackX(from)), 14);
     }
-    double WorldX(int pixel) { return (pixel - Inset) * 276480.0 / TrackWidth; }
+    double WorldX(int pixel) { return (pixel - Inset) * (double)Route.WorldWidth / TrackWidth; }
     protected override void OnMouseDown(MouseEventArgs e) {
       base.OnMouseDown(e);
       // Only the track strip starts a drag. The label below it does not.
@@ -306,7 +306,7 @@ namespace JalriNia {
       double offset = Route.Offset(pointer, center);
       // The hit zone reaches at least 5 px either side of the centre, converted to world units, so
       // a thin thumb can still be grabbed.
-      bool onThumb = Math.Abs(offset) <= Math.Max(span / 2, 5 * 276480.0 / TrackWidth);
+      bool onThumb = Math.Abs(offset) <= Math.Max(span / 2, 5 * (double)Route.WorldWidth / TrackWidth);
       if (onThumb) {
         // OnMouseMove applies this offset to every pointer position. VerifyDrag checks that the
         // scene then moves the same world distance as the pointer.

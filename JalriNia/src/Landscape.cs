@@ -121,7 +121,7 @@ namespace JalriNia
             g.Box(0x82908a, x - 73, 48, 17, 1);
             g.Box(0x374b48, x - 65, 47, 2, 12);
             g.Box(0x78675a, x - 74, 57, 20, 2);
-            g.Shape(0x3d5153, new int[] { x - 79,46, x - 75,42, x - 54,42, x - 50,46 });
+            g.Shape(0x3d5153, new int[] { x - StationLeftReach,46, x - 75,42, x - 54,42, x - 50,46 });
             g.Box(0xcaa67c, x - 77,45,25,1);
             g.Box(0x586658, x - 2,65,14,1);
         }
@@ -150,7 +150,7 @@ namespace JalriNia
             g.Box(0x56776b,x + 18,y + 6,10,1);
             // Green while departing, amber while counting down.
             int display = countdown.Departing ? 0xc9efb5 : 0xffdc91;
-            g.Box(0x283b41, x + StationSignTop, y + 4, 5, 5);
+            g.Box(0x283b41, x + 31, y + 4, 5, 5);
             if (countdown.Departing)
             {
                 g.Box(display, x + 32, y + 5, 1, 3);
@@ -242,7 +242,7 @@ namespace JalriNia
             // The bus Id indexes the twelve liveries, so it must lie in 0..11; the plate then
             // shows 1..12.
             BusLivery liveryData = Liveries[bus.Id];
-            int body = SceneryInk.Tone(liveryData.Body, RearAxle);
+            int body = SceneryInk.Tone(liveryData.Body, -26);
             int hem = SceneryInk.Tone(liveryData.Body, 17);
             System.Drawing.Color tint = System.Drawing.Color.FromArgb(111, 78, 138, 155);
             System.Drawing.Color shine = System.Drawing.Color.FromArgb(75, 185, 222, 220);
@@ -261,7 +261,7 @@ namespace JalriNia
             g.Shape(shine,new int[] {3,-33, 12,-33, 6,-26, -2,-26});
             g.Shape(shine,new int[] {30,-33, 37,-30, 41,-24, 37,-24});
             // Pillars at x -26, -10 and 6.
-            for (int x = RearAxle; x <= 12; x += 16)
+            for (int x = -26; x <= 12; x += 16)
             {
                 g.Box(0x263b41,x,-34,2,14);
                 g.Box(0x839f8c,x + 2,-32,1,10);

@@ -136,7 +136,7 @@ namespace JalriNia {
             public readonly Bitmap Left;
             public readonly int Top;
             private SpriteFrame(Bitmap source, int top) {
-                var area = new Rectangle(0, 0, 32, 32);
+                var area = new Rectangle(0, 0, Cell, Cell);
                 // Cloned so the frame outlives the source bitmap, which Load disposes. Left is
                 // cloned from Right before flipping, so Right stays unmirrored.
                 Right = source.Clone(area,
@@ -149,10 +149,10 @@ namespace JalriNia {
             public static SpriteFrame Load(string resource) {
                 using (var stream = typeof(AnimalArt).Assembly.GetManifestResourceStream(resource))
                 using (var source = new Bitmap(stream)) {
-                    if (source.Width != 32 || source.Height != 32) throw new System.IO.InvalidDataException("Expected a 32×32 sprite frame: " + resource);
+                    if (source.Width != Cell || source.Height != Cell) throw new System.IO.InvalidDataException("Expected a 32×32 sprite frame: " + resource);
                     // Row-major scan, so the first hit gives the topmost opaque row. A fully
                     // transparent frame throws.
-                    for (int y = 0; y < 32; y++) for (int x = 0; x < 32; x++) if (source.GetPixel(x, y).A != 0) return new SpriteFrame(source, y);
+                    for (int y = 0; y < Cell; y++) for (int x = 0; x < Cell; x++) if (source.GetPixel(x, y).A != 0) return new SpriteFrame(source, y);
                     throw new System.IO.InvalidDataException("Empty sprite frame: " + resource);
                 }
             }
@@ -184,13 +184,13 @@ namespace JalriNia {
             public readonly bool Loop;
             public readonly double Duration;
             public Clip(SpriteFrame[] frames, double time, bool loop)
-                : this(frames, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Repeat(time, frames.Length)), loop) { }
+                : this(frames, Enumerable.ToArray(Enumerable.Repeat(time, frames.Length)), loop) { }
             public Clip(SpriteFrame[] frames, double[] times, bool loop) {
                 if (frames.Length == 0 || times.Length != frames.Length) throw new System.IO.InvalidDataException("Each animation frame needs a duration.");
                 Frames = frames;
                 Timings = times;
                 Loop = loop;
-                Duration = System.Linq.Enumerable.Sum(times);
+                Duration = Enumerable.Sum(times);
             }
             /// <summary>
             /// Example: timings {0.1, 0.2, 0.3} and elapsed 0.25 give 0.15, then -0.05, so frame 1.
@@ -231,13 +231,13 @@ namespace JalriNia {
                 var running = LoadFrames(resource, "run");
                 var sleeping = LoadFrames(resource, "sleep");
                 var jumps = derivedJump == null ? LoadFrames(resource, "jump")
-                    : System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(derivedJump, index => index < 0 ? standing[-1 - index] : running[index]));
-                var airWeight = System.Linq.Enumerable.Sum(System.Linq.Enumerable.Take(jumpWeights, landing)); var groundWeight = System.Linq.Enumerable.Sum(System.Linq.Enumerable.Skip(jumpWeights, landing));
+                    : Enumerable.ToArray(Enumerable.Select(derivedJump, index => index < 0 ? standing[-1 - index] : running[index]));
+                var airWeight = Enumerable.Sum(Enumerable.Take(jumpWeights, landing)); var groundWeight = Enumerable.Sum(Enumerable.Skip(jumpWeights, landing));
                 // Weights before `landing` share 0.6776… s and the rest share 0.22 s. For the cat,
                 // the air weights sum to 0.67, so frame 0 gets 0.06*0.6776/0.67 ≈ 0.061 s. The
                 // ground weights sum to 0.22, so each keeps its own value. The weight count must
                 // equal the jump frame count, or Clip throws.
-                var jumpTimes = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(jumpWeights, (weight, index) => weight * (index < landing ? 0.6776315789473685 / airWeight : 0.22 / groundWeight)));
+                var jumpTimes = Enumerable.ToArray(Enumerable.Select(jumpWeights, (weight, index) => weight * (index < landing ? Pet.JumpDuration / airWeight : Pet.JumpRecovery / groundWeight)));
                 // Indexed by (int)AnimalMotion and by caption row, so this order must follow both.
                 // WalkFootfalls reads clips[1] while CrossedFootfall reads the Walk clip, so those
                 // must be the same clip.
@@ -245,19 +245,19 @@ namespace JalriNia {
                     new Clip(jumps, jumpTimes, false), new Clip(sleeping, sleepTime, sleepLoops) };
                 // Footfall frame indices become start times within the run cycle. The default is
                 // frames 0 and 4.
-                WalkFootfalls = System.Array.AsReadOnly(System.Linq.Enumerable.ToArray(
-                    System.Linq.Enumerable.Select(footfalls ?? new[] { 0, 4 }, clips[1].FrameStart)));
+                WalkFootfalls = Array.AsReadOnly(Enumerable.ToArray(
+                    Enumerable.Select(footfalls ?? new[] { 0, 4 }, clips[1].FrameStart)));
                 // The highest opaque row of any frame, relative to the bottom pivot. A top of 5
                 // gives -27.
-                SpeechTop = System.Linq.Enumerable.Min(System.Linq.Enumerable.SelectMany(clips, clip => clip.Frames),
-                    frame => frame.Top) - 32;
+                SpeechTop = Enumerable.Min(Enumerable.SelectMany(clips, clip => clip.Frames),
+                    frame => frame.Top) - Cell;
             }
             private static SpriteFrame[] LoadFrames(string animal, string action) {
                 var prefix = "JalriNia.Sprite." + animal + "." + action + ".";
                 // Resources are in ordinal order, so frames play in ordinal name order ("10" sorts
                 // before "2").
-                var frames = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(
-                    System.Linq.Enumerable.Where(Resources, name => name.StartsWith(prefix, System.StringComparison.Ordinal)),
+                var frames = Enumerable.ToArray(Enumerable.Select(
+                    Enumerable.Where(Resources, name => name.StartsWith(prefix, StringComparison.Ordinal)),
                     SpriteFrame.Load));
                 if (frames.Length == 0) throw new System.IO.InvalidDataException("Missing sprite frames: " + prefix);
                 return frames;
@@ -266,11 +266,11 @@ namespace JalriNia {
         private const int Cell = 32, PivotX = 16, PivotY = 32;
 
         public static readonly System.Collections.Generic.IReadOnlyList<AnimalKind> Selectable =
-            System.Array.AsReadOnly(new[] { AnimalKind.Fox, AnimalKind.RedPanda, AnimalKind.Cat, AnimalKind.Ferret,
+            Array.AsReadOnly(new[] { AnimalKind.Fox, AnimalKind.RedPanda, AnimalKind.Cat, AnimalKind.Ferret,
                 AnimalKind.FireElemental });
         private static readonly string[] Captions = { "站立", "跑", "跳", "睡" };
         private static readonly string[] Resources = typeof(AnimalArt).Assembly.GetManifestResourceNames()
-            .OrderBy(name => name, System.StringComparer.Ordinal).ToArray();
+            .OrderBy(name => name, StringComparer.Ordinal).ToArray();
         /// <summary>
         /// Built during type initialization. A missing or malformed frame makes the first use of
         /// AnimalArt throw.
@@ -319,11 +319,11 @@ namespace JalriNia {
         /// ending exactly on a footfall count. Several crossings still return a single true.
         /// </summary>
         internal static bool CrossedFootfall(AnimalKind kind, double before, double after) {
-            var clip = Sheet(kind);
-            var cycle = clip[AnimalMotion.Walk].Duration;
-            foreach (double start in clip.WalkFootfalls) {
+            var sheet = Sheet(kind);
+            var cycle = sheet[AnimalMotion.Walk].Duration;
+            foreach (double start in sheet.WalkFootfalls) {
                 double elapsed = start - 0.000000001;
-                if (System.Math.Floor((after - elapsed) / cycle) > System.Math.Floor((before - elapsed) / cycle)) return true;
+                if (Math.Floor((after - elapsed) / cycle) > Math.Floor((before - elapsed) / cycle)) return true;
             }
             return false;
         }
@@ -331,7 +331,7 @@ namespace JalriNia {
         internal static int PreviewLift(AnimalKind kind, AnimalMotion motion, int index) {
             if (motion != AnimalMotion.Jump) return 0;
             var clip = Sheet(kind)[motion];
-            return (int)System.Math.Round(Pet.JumpHeight(clip.FrameStart(index)));
+            return (int)Math.Round(Pet.JumpHeight(clip.FrameStart(index)));
         }
         internal static int FrameIndex(Pet pet) { return Sheet(pet.Animal)[pet.Motion].FrameAt(pet.MotionTime); }
         private static SpriteFrame CurrentFrame(Pet pet) {

@@ -81,7 +81,7 @@ namespace JalriNia {
         /// Seconds since the world epoch, wrapped to a 720-second day. For example, 1,500,000 ms
         /// after the epoch gives 1500 % 720 = 60.
         /// </summary>
-        public double DayTime { get { return ((ServerTime - epoch) / 1000.0) % 720.0; } }
+        public double DayTime { get { return ((ServerTime - epoch) / 1000.0) % Daylight.DayLength; } }
         public OnlineActors PrepareActors(double camera) {
             Actors.PrepareFrame(ServerTime, camera, self, pet, route);
             return Actors;
@@ -172,13 +172,13 @@ namespace JalriNia {
             }
             // A blocked station stays blocked until the pet is more than 60 away from it.
             if (blockedStation != null &&
-                Math.Abs(Route.Offset(Route.Station((int)blockedStation), pet.X)) > 60.0) blockedStation = null;
+                Math.Abs(Route.Offset(Route.Station((int)blockedStation), pet.X)) > Route.StationRadius) blockedStation = null;
             int stop = Route.Region(pet.X);
             // Boarding needs the pet standing still at an unblocked station and not jumping.
             // Without event movement, the server's position must also lie within 60 of that
             // station.
             if (blockedStation == stop || direction != 0 || pet.Motion == AnimalMotion.Jump || !Route.AtStation(pet.X) ||
-                (!EventMovement && Math.Abs(Route.Offset(Route.Station(stop), selfX)) > 60.0)) return null;
+                (!EventMovement && Math.Abs(Route.Offset(Route.Station(stop), selfX)) > Route.StationRadius)) return null;
             for (int i = 0; i < route.Fleet.Count; i++)
                 if (route.Fleet[i].Boarding && route.Fleet[i].Stop == stop) return i;
             return null;
@@ -308,7 +308,7 @@ namespace JalriNia {
                     // Skips messages with no id, blank text, more than 60 characters, or an id
                     // already seen.
                     if (string.IsNullOrEmpty(message.messageId) || string.IsNullOrWhiteSpace(message.text) ||
-                        message.text.Length > 60 || !messages.Add(message.messageId)) break;
+                        message.text.Length > ChatComposer.MessageLimit || !messages.Add(message.messageId)) break;
                     messageOrder.Enqueue(message.messageId);
                     if (messageOrder.Count > 128) messages.Remove(messageOrder.Dequeue());
                     if (!message.nearbyOnly && supportsChatHistory) History.Add(new ChatRecord {

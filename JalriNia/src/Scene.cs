@@ -91,13 +91,13 @@ internal static class Biomes
     /// </summary>
     public static double Water(int i)
     {
-        switch ((Biome)(i / 6))
+        switch ((Biome)(i / PlacesPerBiome))
         {
             case Biome.Coast: return 0.73;
             case Biome.Lake: return 0.99;
             case Biome.Cave: return 0.81;
-            case Biome.Bamboo: return i % 6 == 2 ? 0.32 : 0.08;
-            case Biome.Dunes: return i % 6 == 2 ? 0.16 : 0.00;
+            case Biome.Bamboo: return i % PlacesPerBiome == 2 ? 0.32 : 0.08;
+            case Biome.Dunes: return i % PlacesPerBiome == 2 ? 0.16 : 0.00;
             default: return 0;
         }
     }
@@ -158,14 +158,14 @@ internal static class Biomes
     {
         int region = (int)(x / oldWidth);
         double section = oldWidth == 23040 ? x % oldWidth : 11520 + x % oldWidth - oldWidth / 2.0;
-        return FromPreviousRegion(region) * 23040 + section;
+        return FromPreviousRegion(region) * Route.RegionWidth + section;
     }
     /// <summary>
     /// Biome start plus a per-landmark offset.
     /// </summary>
     public static int LandmarkX(int biome, int landmark)
     {
-        return biome * 23040 + SceneryField.LandmarkOffset(biome, landmark);
+        return biome * Route.RegionWidth + SceneryField.LandmarkOffset(biome, landmark);
     }
 }
 
@@ -308,7 +308,7 @@ internal sealed class SceneElement
             case ElementKind.Pine:
             case ElementKind.Birch: halfWidth = 29; height = 58; break;
             // Plants in biome 8 get a wider box.
-            case ElementKind.Plant: halfWidth = style / 6 == 8 ? 62 : 24; height = 28; break;
+            case ElementKind.Plant: halfWidth = style / Biomes.PlacesPerBiome == 8 ? 62 : 24; height = 28; break;
             case ElementKind.Dock:
             case ElementKind.Fence: halfWidth = 30; height = 14; break;
             case ElementKind.Windmill: halfWidth = 22; height = 49; break;

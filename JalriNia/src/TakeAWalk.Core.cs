@@ -10,7 +10,7 @@ using System.Windows.Forms;
 
 namespace JalriNia {
  internal sealed class Pet {
-  public double X = 11402;
+  public double X = Route.StartX;
   public int Facing = 1;
   public double Height;
   public double Clock;
@@ -151,13 +151,13 @@ namespace JalriNia {
    var match = PortAddress.Match(text);
    if (!match.Success) match = DistanceAddress.Match(text);
    if (!match.Success || !int.TryParse(match.Groups[1].Value, NumberStyles.None, CultureInfo.InvariantCulture, out terrain)
-    || terrain < 1 || terrain > 12) return false;
+    || terrain < 1 || terrain > Biomes.Count) return false;
    if (!match.Groups[2].Success) return true;
    int value = 0;
    // Clamping at every digit keeps long digit strings from overflowing. 2880 * 8 = 23040, so the
    // 23039 cap keeps the offset below that. "3-100" gives offset 800.
    foreach (char c in match.Groups[2].Value) value = Math.Min(2880, value * 10 + (c - '0'));
-   offset = Math.Min(23039, value * 8);
+   offset = Math.Min(23039, value * Route.WorldPixelsPerMeter);
    return true;
   }
  }
@@ -201,7 +201,7 @@ namespace JalriNia {
    if (string.IsNullOrWhiteSpace(text)) return;
    // The counter is static, so orders keep increasing across every SpeechBubbles instance.
    var b = new Bubble { Text = text, Order = Interlocked.Increment(ref nextOrder) };
-   Layout(b, 280);
+   Layout(b, Grove.Width);
    open.Add(b);
   }
 
@@ -244,7 +244,7 @@ namespace JalriNia {
   }
 
   /// <summary>Pixel-by-pixel arrangement shared by the drawing and predictive behavior paths.</summary>
-  internal Placement[] Arrange(double x, double head, List<RectangleF> occupied = null, int viewportWidth = 280) {
+  internal Placement[] Arrange(double x, double head, List<RectangleF> occupied = null, int viewportWidth = Grove.Width) {
    var result = new Placement[open.Count];
    double bottom = head - 2;
    foreach (var bubble in open) {
@@ -284,8 +284,8 @@ namespace JalriNia {
   public void Draw(Graphics g, Rectangle viewport, double x, double head, List<RectangleF> occupied = null) {
    if (open.Count == 0) return;
    // Inputs are in 280×94 trail pixels and are scaled to the viewport here.
-   x *= viewport.Width / 280d;
-   head *= viewport.Height / 94d;
+   x *= viewport.Width / (double)Grove.Width;
+   head *= viewport.Height / (double)Grove.Height;
    var placements = Arrange(x, head, occupied, viewport.Width);
    var saved = g.Save();
    try {
@@ -350,7 +350,7 @@ namespace JalriNia {
     end = Math.Max(end, trackCenter + track.width / 2);
     merged.volume = Math.Max(merged.volume, track.volume);
    }
-   if (end - start > 23040) { error = "合并后的区间超过最大宽度 23040。"; return null; }
+   if (end - start > SceneElement.MaxSoundWidth) { error = "合并后的区间超过最大宽度 23040。"; return null; }
    // Current is added only now, so ApplyMerge also drops its old stored entry.
    affected.Add(current);
    // These counts predict the change ApplyMerge makes. Each missing default, including current,
@@ -405,7 +405,7 @@ namespace JalriNia {
      var terrain = TerrainConfig.LoadUser() ?? WorldTerrain.Defaults();
      var state = StateStore.ForUser().Load();
      // These fallbacks match the Pet defaults.
-     using (var window = new EditorWindow(terrain, state == null ? 11402 : state.PlayerX,
+     using (var window = new EditorWindow(terrain, state == null ? Route.StartX : state.PlayerX,
       state == null ? AnimalKind.Fox : state.Animal)) Application.Run(window);
     } finally { guard.ReleaseMutex(); }
    }
