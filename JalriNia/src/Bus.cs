@@ -79,9 +79,9 @@ namespace JalriNia
             for (int bodyY = -radius; bodyY <= radius; bodyY++)
             {
                 // Half-width of the disc's row at bodyY, so each row is drawn as one filled span.
-                int half_chord = (int)Math.Sqrt(radius * radius - bodyY * bodyY);
+                int halfChord = (int)Math.Sqrt(radius * radius - bodyY * bodyY);
                 g.Box(sun ? Mix(0xFFD293, 0xFFECB8, Ambient) : 0xE5DBBE,
-                    body - half_chord, level + bodyY, half_chord * 2 + 1, 1);
+                    body - halfChord, level + bodyY, halfChord * 2 + 1, 1);
             }
             if (!sun)
             {
@@ -235,8 +235,8 @@ namespace JalriNia
             {
                 // The offset is clamped to stay inside the region.
                 placed = station * RegionWidth + Math.Min(offset.Value, RegionWidth - 1);
-                int left = post - Math.Max(StationRadius, 79) - 1;
-                int right = post + Math.Max(StationRadius, 92) + 1;
+                int left = post - Math.Max(StationRadius, Landscape.StationLeftReach) - 1;
+                int right = post + Math.Max(StationRadius, Landscape.StationRightReach) + 1;
                 if (placed > left && placed < right)
                     placed = placed - left <= right - placed ? left : right;
             }

@@ -112,7 +112,7 @@ namespace JalriNia {
     internal void VerifyHistoryStyleAndWheel(int steps) {
       if (input.BackColor != Color.White || input.ForeColor != Color.Black ||
         historyBounds.Bottom != Top)
-        throw new System.InvalidOperationException("An opaque white input sits below the translucent history.");
+        throw new InvalidOperationException("An opaque white input sits below the translucent history.");
       historyPane.Place(historyBounds); historyPane.VerifyStyleAndWheel(steps);
       historyPane.Hide();
     }
@@ -197,7 +197,7 @@ namespace JalriNia {
         if (m.Msg == MouseWheel) {
           // The high word of WParam is the signed wheel delta; the short cast keeps negatives, so
           // 0xFF88 becomes -120.
-          scroll((int)(short)(m.WParam.ToInt64() >> 16));
+          scroll((short)(m.WParam.ToInt64() >> 16));
           m.Result = IntPtr.Zero; return;
         }
         // Keeps clicks on the pane from taking focus away from the input.
@@ -208,12 +208,12 @@ namespace JalriNia {
       internal void VerifyStyleAndWheel(int steps) {
         if (!Showing || Pixels.GetPixel(0,0).ToArgb() !=
           Color.FromArgb(64, Color.White).ToArgb())
-          throw new System.InvalidOperationException("The chat history background is white at 25% opacity.");
+          throw new InvalidOperationException("The chat history background is white at 25% opacity.");
         bool black = false;
         for (int y = 0; y < Pixels.Height && !black; y++)
           for (int x = 0; x < Pixels.Width && !black; x++)
             black = Pixels.GetPixel(x, y).ToArgb() == Color.Black.ToArgb();
-        if (!black) throw new System.InvalidOperationException("The text stays solid black on the translucent layer.");
+        if (!black) throw new InvalidOperationException("The text stays solid black on the translucent layer.");
         // Packs steps * 120 into the high word, the same form WndProc unpacks.
         Message wheel = Message.Create(Handle, MouseWheel, new IntPtr(steps * 120 << 16), IntPtr.Zero);
         WndProc(ref wheel);

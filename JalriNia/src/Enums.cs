@@ -18,11 +18,12 @@ namespace JalriNia {
     enum Recording {
         Sea, Surf, Gulls, Creek, SmallCreek, Leaves, ColdWind, DesertWind, Sand,
         CaveDrips, CaveSparse, CaveBed, Night, Chimes, BusMoving, BusArrival, Chat,
+        StepA, StepB, StepC, StepD, Takeoff, Touchdown,
         /// <summary>
         /// Count stays last. With implicit numbering from zero, it equals the number of recordings
         /// before it, so new recordings go above it.
         /// </summary>
-        StepA, StepB, StepC, StepD, Takeoff, Touchdown, Count
+        Count
     }
     enum ElementKind {
         Mountain, Mesa, Tree, Pine, Birch, Plant, Arch, Cottage, Barn, Tower, Windmill, Watermill,

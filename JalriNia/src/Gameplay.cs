@@ -38,7 +38,7 @@ namespace JalriNia {
         for (int i = 0; i < cues.Length; i++) cues[i] = new ActionCue(footfalls[i], MotionEvent.Step);
         Cues = cues;
       } else if (motion == AnimalMotion.Jump) {
-        Cues = new[] { new ActionCue(0, MotionEvent.Jump), new ActionCue(0.6776315789473685, MotionEvent.Land) };
+        Cues = new[] { new ActionCue(0, MotionEvent.Jump), new ActionCue(Pet.JumpDuration, MotionEvent.Land) };
       } else Cues = NoCues;
     }
     internal int Frame {
@@ -105,7 +105,7 @@ namespace JalriNia {
     /// <summary>
     /// There is one slot per Recording value, so every Recording must cast below 23.
     /// </summary>
-    internal readonly double[] Left = new double[23], Right = new double[23];
+    internal readonly double[] Left = new double[(int)Recording.Count], Right = new double[(int)Recording.Count];
     /// <summary>
     /// This is one shared instance, so levels added to it are seen by every holder.
     /// </summary>
@@ -139,8 +139,8 @@ namespace JalriNia {
     }
     static Recording At(ElementKind kind, int section) {
       // Six sections make one biome. For example, section 13 is biome 2, tile 1.
-      var biome = (Biome)(section / 6);
-      int tile = section % 6;
+      var biome = (Biome)(section / Biomes.PlacesPerBiome);
+      int tile = section % Biomes.PlacesPerBiome;
       switch (kind) {
         case ElementKind.WaterSound:
           switch (biome) {
@@ -175,7 +175,7 @@ namespace JalriNia {
     internal readonly bool Docked;
     internal BusSound(Bus bus, double distance, bool inside) {
       Id = bus.Id; StopVisit = bus.StopVisit; Docked = bus.Boarding;
-      SecondsToStop = Docked ? bus.Remaining - 10 : bus.UntilNextStop;
+      SecondsToStop = Docked ? bus.Remaining - Route.Dwell : bus.UntilNextStop;
       Volume = Acoustics.Source(distance, 175) * (inside ? .32 : .51);
       // Beyond 130 units the pan is full, because Channel clamps it at 1. For example, distance 65
       // gives pan .5.

@@ -48,7 +48,7 @@ namespace JalriNia {
         readonly List<RectangleF> occupied = new List<RectangleF>();
         public IEnumerable<Pet> Visitors { get { return visitors; } }
         public OnlineActors() {
-            for (int i = 0; i < riders.Length; i++) riders[i] = new SortedList<string, Pet>(8, StringComparer.Ordinal);
+            for (int i = 0; i < riders.Length; i++) riders[i] = new SortedList<string, Pet>(Landscape.PassengerCapacity, StringComparer.Ordinal);
         }
         public void Receive(WorldPlayer state, long sampleTime, double now, bool teleport = false) {
             AnimalKind animal; AnimalMotion action;
@@ -81,15 +81,15 @@ namespace JalriNia {
             }
         }
         void AddPassenger(int bus, string id, Pet pet) {
-            var saved = riders[bus];
+            var seated = riders[bus];
             // When a bus is full, the seats go to the lowest ids. A newcomer sorting at or after
             // the current last is dropped; otherwise the last is evicted.
-            if (saved.Count == 8) {
-                int last = saved.Count - 1;
-                if (string.CompareOrdinal(id, saved.Keys[last]) >= 0) return;
-                saved.RemoveAt(last);
+            if (seated.Count == Landscape.PassengerCapacity) {
+                int last = seated.Count - 1;
+                if (string.CompareOrdinal(id, seated.Keys[last]) >= 0) return;
+                seated.RemoveAt(last);
             }
-            saved.Add(id, pet);
+            seated.Add(id, pet);
         }
         public IList<Pet> Passengers(int bus) { return riders[bus].Values; }
         public double? Say(string id, string text, double now, Route route) {
@@ -118,7 +118,7 @@ namespace JalriNia {
                 if (x < 0 || x >= 280) continue;
                 // Riders' bubbles sit at a fixed 24, while walkers' bubbles rise as their height
                 // grows.
-                double head = avatar.BusId != null ? 24 : 66 + AnimalArt.SpeechTop(pet.Animal) - pet.Height;
+                double head = avatar.BusId != null ? 24 : Grove.ActorGround + AnimalArt.SpeechTop(pet.Animal) - pet.Height;
                 speakers.Add(new SpeechAnchor { Speech = avatar.Speech, X = x, Head = head });
             }
             // Sorted newest LatestOrder first, so more recent speech is placed before older

@@ -60,11 +60,11 @@ namespace JalriNia
                     int crest = Crest(sample, layer, relief, water, sand);
                     int hue = WorldTerrain.LayerColor(world,
                         layer == 0 ? 0 : 1);
-                    int currentWorld = WorldTerrain.LayerColor(world, 2);
+                    int worldColor = WorldTerrain.LayerColor(world, 2);
                     int noise = (int)(SceneryField.Perlin(sample, 410,
                         3181 + layer) * 11);
                     int surface = SceneryInk.Tone(SceneryInk.Mix(hue,
-                        currentWorld, layer * .19), noise, layer - 1);
+                        worldColor, layer * .19), noise, layer - 1);
                     int foot = 60 + layer * 2;
                     for (int band = 0; band < 3; band++)
                     {
@@ -74,7 +74,7 @@ namespace JalriNia
                         // bands.
                         int top = crest + (foot - crest) * band / 3;
                         int bottom = crest + (foot - crest) * (band + 1) / 3;
-                        int colour = SceneryInk.Mix(surface, currentWorld,
+                        int colour = SceneryInk.Mix(surface, worldColor,
                             .065 * band);
                         if (bottom > top)
                             g.Box(Color.FromArgb((int)((1 - cave) * 255),

@@ -32,8 +32,8 @@ namespace JalriNia {
 		/// is zero at every cell corner.
 		/// </summary>
 		public static double Perlin(double worldX, double wavelength, int salt) {
-			int period = Math.Max(1, (int)Math.Round(276480 / wavelength));
-			double at = Route.Wrap(worldX) * period / 276480;
+			int period = Math.Max(1, (int)Math.Round(Route.WorldWidth / wavelength));
+			double at = Route.Wrap(worldX) * period / Route.WorldWidth;
 			int lower = (int)at;
 			double f = at - lower;
 			double a = (2 * Unit(lower % period, salt) - 1) * f;
@@ -57,15 +57,15 @@ namespace JalriNia {
 		private static Site[] Scatter(int salt, int minimum, int maximum, int wavelength) {
 			var output = new List<Site>();
 			double at = Unit(salt, 91) * maximum;
-			for (int index = 0; at < 276480; index++) {
+			for (int index = 0; at < Route.WorldWidth; index++) {
 				double density = Clamp(.49 + Terrain(at, wavelength, salt) * 1.56 + Perlin(at, wavelength * 3, salt + 3) * .41);
 				double gap = Mix(maximum, minimum, Math.Pow(density, .62));
 				int x = (int)Math.Round(at);
-				if (x < 276480) output.Add(new Site(x, Seed(x, salt)));
+				if (x < Route.WorldWidth) output.Add(new Site(x, Seed(x, salt)));
 				at += Math.Max(minimum * .62, gap * (.52 + 1.04 * Unit(index, salt + 13)));
 			}
 			// Drops the last site when it crowds the first one across the loop seam.
-			if (output.Count > 1 && output[0].X + 276480 - output[output.Count - 1].X < minimum / 2) output.RemoveAt(output.Count - 1);
+			if (output.Count > 1 && output[0].X + Route.WorldWidth - output[output.Count - 1].X < minimum / 2) output.RemoveAt(output.Count - 1);
 			return output.ToArray();
 		}
 
@@ -82,13 +82,13 @@ namespace JalriNia {
 			var field = Fields[(int)category];
 			double start = Route.Wrap(left);
 			// The span is capped at one loop. An empty or reversed span yields nothing.
-			double end = start + Math.Min(right - left, 276480);
+			double end = start + Math.Min(right - left, Route.WorldWidth);
 			int low = 0, high = field.Length;
 			while (low < high) { int middle = (low + high) / 2; if (field[middle].X < start) low = middle + 1; else high = middle; }
 			for (int index = low; index < field.Length && field[index].X < end; index++) yield return field[index];
 			// Wraps past the seam up to `low` without repeating sites. For start 276400 and end
 			// 276600, this yields sites below 120.
-			if (end > 276480) for (int index = 0; index < low && field[index].X < end - 276480; index++) yield return field[index];
+			if (end > Route.WorldWidth) for (int index = 0; index < low && field[index].X < end - Route.WorldWidth; index++) yield return field[index];
 		}
 
 		/// <summary>

@@ -89,10 +89,10 @@ internal sealed class TerrainConfig
             if (item == null || string.IsNullOrEmpty(item.id) || item.id.Length > 64 || ContainsControl(item.id) ||
                 !ids.Add(item.id) || item.kind < 0 ||
                 (int)item.kind > (previous ? 21 : 24) || !(item.x >= 0) ||
-                !(item.x < (previous ? 23040 * 4 : 23040 * Biomes.Count)) ||
+                !(item.x < (previous ? Route.RegionWidth * 4 : Route.WorldWidth)) ||
                 !(item.y >= 0) || !(item.y <= 94) || item.seed < 0 || !(item.scale >= 0.25) || !(item.scale <= 4) ||
                 item.style < 0 || item.style >= config.locations.Length ||
-                !(item.width >= 16) || !(item.width <= (item.IsSound ? 23040 : 4800)) || !(item.volume >= 0) || !(item.volume <= 2) ||
+                !(item.width >= 16) || !(item.width <= (item.IsSound ? SceneElement.MaxSoundWidth : 4800)) || !(item.volume >= 0) || !(item.volume <= 2) ||
                 !ValidSoundReplacements(item, previous))
                 throw new FormatException("场景组件的坐标、尺寸或音量无效。");
         }
@@ -110,7 +110,7 @@ internal sealed class TerrainConfig
                 string[] parts = item.id.Split('-');
                 int oldX;
                 if (parts.Length != 2 || !int.TryParse(parts[1], out oldX) || oldX < 0 ||
-                    oldX >= 23040 * 4 || (parts[0] != "lamp" && parts[0] != "water" &&
+                    oldX >= Route.RegionWidth * 4 || (parts[0] != "lamp" && parts[0] != "water" &&
                     parts[0] != "woods" && parts[0] != "wind")) continue;
                 // The x inside the id is remapped, e.g. "lamp-30000" becomes "lamp-99120".
                 item.id = parts[0] + "-" + (int)Biomes.FromPreviousX(oldX, 23040);
@@ -152,7 +152,7 @@ internal sealed class TerrainConfig
             int x;
             if (id == null || !id.StartsWith(prefix, StringComparison.Ordinal) ||
                 !int.TryParse(id.Substring(prefix.Length), NumberStyles.None, CultureInfo.InvariantCulture, out x) ||
-                x < 0 || x >= (previous ? 23040 * 4 : 23040 * Biomes.Count)) return false;
+                x < 0 || x >= (previous ? Route.RegionWidth * 4 : Route.WorldWidth)) return false;
         }
         return true;
     }
@@ -172,11 +172,11 @@ internal sealed class TerrainConfig
             TerrainLocation before = old.locations[i];
             // Old region i/6 moves through PreviousRegions and the place is kept, so location 20
             // lands at 68.
-            TerrainLocation after = next.locations[Biomes.FromPreviousRegion(i / 6) * 6 + i % 6];
+            TerrainLocation after = next.locations[Biomes.FromPreviousRegion(i / Biomes.PlacesPerBiome) * Biomes.PlacesPerBiome + i % Biomes.PlacesPerBiome];
             if (before.name != names[i]) after.name = before.name;
             // Tolerance for comparing stored doubles.
             if (Math.Abs(before.water - water[i]) > 0.0001) after.water = before.water;
-            if (!string.Equals(before.pathColor, paths[i / 6], StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(before.pathColor, paths[i / Biomes.PlacesPerBiome], StringComparison.OrdinalIgnoreCase))
             {
                 after.pathColor = before.pathColor;
                 after.PathRgb = before.PathRgb;

@@ -65,10 +65,10 @@ namespace JalriNia
     internal async Task<WindowsRelease> Latest(CancellationToken cancellation)
     {
       // Disposing the response aborts a body read that ignores the token.
-      using(HttpResponseMessage revision=
+      using(HttpResponseMessage response=
         await Fetch("latest.json",cancellation))
-      using(cancellation.Register(revision.Dispose))
-      using(Stream source=await revision.Content.ReadAsStreamAsync())
+      using(cancellation.Register(response.Dispose))
+      using(Stream source=await response.Content.ReadAsStreamAsync())
       return await ReadManifest(source,cancellation);
     }
 
@@ -196,11 +196,11 @@ namespace JalriNia
         !string.Equals(versions.Name,"versions",
           StringComparison.OrdinalIgnoreCase)) return null;
 
-      string current_path=Path.Combine(versions.Parent.FullName,LauncherName);
-      if(IsLauncher(current_path)) return current_path;
-      string legacy_path=Path.Combine(versions.Parent.FullName,
+      string launcher=Path.Combine(versions.Parent.FullName,LauncherName);
+      if(IsLauncher(launcher)) return launcher;
+      string legacy=Path.Combine(versions.Parent.FullName,
         LegacyLauncherName);
-      return IsLauncher(legacy_path)?legacy_path:null;
+      return IsLauncher(legacy)?legacy:null;
     }
 
     public void Dispose()

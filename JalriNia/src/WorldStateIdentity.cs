@@ -18,7 +18,7 @@ namespace JalriNia {
         /// elapsed counts as zero. For example, x 100, direction -1 and 2000 ms gives 100 - 102,
         /// which Route wraps.
         /// </summary>
-        public double TrailPosition(double elapsedMs) { return Route.Wrap(x + ((direction ?? 0) * 51.0 * Math.Max(0, elapsedMs) / 1000)); }
+        public double TrailPosition(double elapsedMs) { return Route.Wrap(x + ((direction ?? 0) * Pet.WalkSpeed * Math.Max(0, elapsedMs) / 1000)); }
         public double TrailHeight(double elapsedMs) {
             // Grounded or stationary players keep their reported height.
             if (height == 0 || direction == null) return height;
@@ -26,13 +26,13 @@ namespace JalriNia {
             // Ballistic arc with launch speed 103, less the 304 per second already spent in the
             // jump, and gravity 304, clamped to 0..24. Height 10, motionMs 0 and 100 ms gives 10 +
             // 10.3 - 1.52 = 18.78.
-            return Math.Max(0, Math.Min(24, height + (103 - 304.0 * motionMs / 1000) * elapsed - 304 * elapsed * elapsed / 2));
+            return Math.Max(0, Math.Min(24, height + (Pet.JumpSpeed - Pet.JumpGravity * motionMs / 1000) * elapsed - Pet.JumpGravity * elapsed * elapsed / 2));
         }
         public bool ReadPose(out AnimalKind kind, out AnimalMotion action) {
             kind = AnimalKind.Fox; action = AnimalMotion.Stand;
             // The negated comparisons also reject NaN. On false, kind and action hold Fox and
             // Stand.
-            if (string.IsNullOrEmpty(id) || !(x >= 0) || !(x < 276480) || !(height >= 0) || !(height <= 24) || (facing != -1 && facing != 1) || motionMs < 0) return false;
+            if (string.IsNullOrEmpty(id) || !(x >= 0) || !(x < Route.WorldWidth) || !(height >= 0) || !(height <= 24) || (facing != -1 && facing != 1) || motionMs < 0) return false;
             if (direction != null && (direction < -1 || direction > 1)) return false;
             if (busId != null && (busId < 0 || busId >= 12)) return false;
             // IsDefined is needed because TryParse also accepts numeric strings outside the enum.
@@ -65,8 +65,8 @@ namespace JalriNia {
             if (buses == null || buses.Length != 12) return false;
             int present = 0;
             foreach (var bus in buses) {
-                if (bus == null || bus.busId < 0 || bus.busId >= buses.Length || !(bus.x >= 0) || !(bus.x < 276480) || bus.stationIndex < 0 || bus.stationIndex >= 12 || (bus.phase != "stopped" && bus.phase != "moving")) return false;
-                double need = bus.phase == "stopped" ? 10 : 230;
+                if (bus == null || bus.busId < 0 || bus.busId >= buses.Length || !(bus.x >= 0) || !(bus.x < Route.WorldWidth) || bus.stationIndex < 0 || bus.stationIndex >= 12 || (bus.phase != "stopped" && bus.phase != "moving")) return false;
+                double need = bus.phase == "stopped" ? Route.Dwell : Route.TravelSeconds;
                 long remaining = bus.transitionAtMs - sampleTime;
                 if (remaining < 0 || remaining > need * 1000) return false;
                 present |= 1 << bus.busId;

@@ -73,8 +73,8 @@ byte[] signatureBytes=Convert.FromBase64String(envelope.signature);
 // unsigned content never reaches the payload parser.
 if(!publisher.VerifyData(payloadBytes,CryptoConfig.MapNameToOID("SHA256"),signatureBytes))throw new InvalidDataException("Invalid update signature.");
 Payload payload=serializer.Deserialize<Payload>(Encoding.UTF8.GetString(payloadBytes));
-System.Version version;
-if(payload==null||payload.schema!=1||!System.Version.TryParse(payload.version,out version)||version.Revision<0||version.ToString()!=payload.version||payload.size<=0||payload.size>MaxGameSize||payload.sha256==null||!Regex.IsMatch(payload.sha256,"\\A[0-9a-f]{64}\\z"))throw new InvalidDataException("Invalid update release.");
+Version version;
+if(payload==null||payload.schema!=1||!Version.TryParse(payload.version,out version)||version.Revision<0||version.ToString()!=payload.version||payload.size<=0||payload.size>MaxGameSize||payload.sha256==null||!Regex.IsMatch(payload.sha256,"\\A[0-9a-f]{64}\\z"))throw new InvalidDataException("Invalid update release.");
 return new WindowsRelease{Version=version,Size=payload.size,Hash=payload.sha256,Receipt=receipt}
 ;
 }
@@ -103,7 +103,7 @@ try{return string.Equals(AssemblyName.GetAssemblyName(path).Name,"JalriNiaSetup"
 catch(BadImageFormatException){ return false;
 }
 }
-internal static string InstalledLauncher(string game,System.Version current){ DirectoryInfo versionDirectory=new DirectoryInfo(Path.GetDirectoryName(game));
+internal static string InstalledLauncher(string game,Version current){ DirectoryInfo versionDirectory=new DirectoryInfo(Path.GetDirectoryName(game));
 DirectoryInfo versionsDirectory=versionDirectory.Parent;
 // Accepts only <root>\versions\<current version>\JalriNia.exe; any other layout yields null.
 if(!string.Equals(Path.GetFileName(game),"JalriNia.exe",StringComparison.OrdinalIgnoreCase)||versionDirectory.Name!=current.ToString()||versionsDirectory==null||versionsDirectory.Parent==null||!string.Equals(versionsDirectory.Name,"versions",StringComparison.OrdinalIgnoreCase))return null;

@@ -170,7 +170,7 @@ namespace JalriNia.Setup
             private readonly bool addDesktop;
             private readonly bool addPrograms;
             private readonly Label status;
-            private readonly System.Windows.Forms.ProgressBar progress;
+            private readonly ProgressBar progress;
 
             internal LaunchWindow(string root, Uri updates, WindowsInstall install, bool installing, bool addDesktop, bool addPrograms)
             {
@@ -185,13 +185,13 @@ namespace JalriNia.Setup
                 StartPosition = FormStartPosition.CenterScreen;
                 FormBorderStyle = FormBorderStyle.FixedDialog;
                 MaximizeBox = MinimizeBox = false;
-                ClientSize = new System.Drawing.Size(362, 124);
+                ClientSize = new Size(362, 124);
                 BackColor = Color.FromArgb(25, 40, 38);
 
                 Label title = new Label { Text = "Take A Walk", ForeColor = Color.FromArgb(246, 222, 164), Bounds = new Rectangle(22, 16, 310, 29) };
-                title.Font = new System.Drawing.Font("Microsoft YaHei UI", 16f, FontStyle.Bold);
+                title.Font = new Font("Microsoft YaHei UI", 16f, FontStyle.Bold);
                 status = new Label { ForeColor = Color.FromArgb(211, 227, 212), Bounds = new Rectangle(23, 55, 316, 30), Text = "正在准备启动…" };
-                progress = new System.Windows.Forms.ProgressBar { Style = System.Windows.Forms.ProgressBarStyle.Marquee, Bounds = new Rectangle(23, 91, 316, 8), MarqueeAnimationSpeed = 24 };
+                progress = new ProgressBar { Style = ProgressBarStyle.Marquee, Bounds = new Rectangle(23, 91, 316, 8), MarqueeAnimationSpeed = 24 };
                 Controls.AddRange(new Control[] { title, status, progress });
             }
 

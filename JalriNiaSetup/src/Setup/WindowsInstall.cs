@@ -318,7 +318,7 @@ namespace JalriNia.Setup {
         ShowUninstallError();
       } catch (UnauthorizedAccessException) {
         ShowUninstallError();
-      } catch (System.Runtime.InteropServices.COMException) {
+      } catch (COMException) {
         ShowUninstallError();
       } catch (Win32Exception) {
         ShowUninstallError();
