@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace JalriNia {
   struct ActionCue {

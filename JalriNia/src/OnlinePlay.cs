@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 
 namespace JalriNia {
     /// <summary>

@@ -1,20 +1,8 @@
 using System;
-using System.CodeDom.Compiler;
-using System.Collections.Concurrent;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using System.Globalization;
-using System.IO;
-using System.Media;
-using System.Net.Http;
-using System.Reflection;
-using System.Security;
-using System.Web;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using System.Xml.Serialization;
-using JalriNia;
 namespace JalriNia {
  /// <summary>
  /// Draws only the overlay. Everything here is in screen pixels relative to bounds, and text widths

@@ -2,9 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 
 namespace JalriNia
 {

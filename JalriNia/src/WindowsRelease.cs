@@ -1,8 +1,4 @@
 using System;
-using System.Drawing;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 
 namespace JalriNia {
     /// <summary>

@@ -1,25 +1,14 @@
 using System;
-using System.Drawing;
-using System.Drawing.Text;
 using System.IO;
-using System.IO.Compression;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Reflection;
-using System.Reflection.Emit;
-using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
-using System.Runtime.Versioning;
-using System.Security;
-using System.Security.AccessControl;
-using System.Security.Principal;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace JalriNia {
 internal sealed class WindowsUpdates:IDisposable{ internal const string LauncherName="Take A Walk Launcher.exe";
